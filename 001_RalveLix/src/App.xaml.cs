@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace RalveLix
+{
+    public partial class App : Application
+    {
+
+    }
+}
