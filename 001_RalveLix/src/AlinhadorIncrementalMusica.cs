@@ -68,3 +68,16 @@ public sealed class OpcoesAlinhadorIncrementalMusica
     public TimeSpan ValidadeDaEvidencia { get; init; } = TimeSpan.FromSeconds(8);
     public TimeSpan JanelaReafirmacaoLinhaConsumida { get; init; } = TimeSpan.FromSeconds(8);
 }
+
+public enum EstadoAlinhamentoIncrementalMusica
+{
+    Ignorada,
+    SemCorrespondencia,
+    EvidenciaPendente,
+    AvancoPendente,
+    RecuperacaoPendente,
+    RelocalizacaoPendente,
+    Reafirmada,
+    Avancou,
+    Recuperou
+}

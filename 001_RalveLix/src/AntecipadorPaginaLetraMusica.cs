@@ -405,3 +405,26 @@ public sealed class AntecipadorPaginaLetraMusica
         if (indice < 0 || indice >= totalLinhas) throw new ArgumentOutOfRangeException(nomeParametro);
     }
 }
+
+public enum TipoEvidenciaAntecipacaoPaginaMusica
+{
+    Nenhuma,
+    Confirmada,
+    Candidata,
+    ConclusaoUltimaLinha,
+    CancelamentoPorLinhaAnterior,
+    CancelamentoPorOutraLinha
+}
+
+public enum EstadoAntecipacaoPaginaMusica
+{
+    Ignorada,
+    Mantida,
+    Armada,
+    Desarmada,
+    Avancou,
+    Corrigiu,
+    FimDaLetra,
+    Pendente,
+    Aguardando
+}

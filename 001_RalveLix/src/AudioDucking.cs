@@ -344,3 +344,15 @@ public sealed class DetectorAtividadeVocalMusica
         }
     }
 }
+
+public enum RazaoAtividadeVocalMusica
+{
+    Nenhuma,
+    Calibracao,
+    Silero,
+    StemVocal,
+    SileroEStemVocal,
+    MixEmConfirmacao,
+    MixPersistente,
+    Histerese
+}

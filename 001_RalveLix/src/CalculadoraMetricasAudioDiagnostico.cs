@@ -57,18 +57,18 @@ internal static class CalculadoraMetricasAudioDiagnostico
         var proporcaoClipping = totalAmostras == 0 ? 0 : clipping * 100.0 / totalAmostras;
 
         return new MetricasAudioDiagnostico(
-            Frames: frames,
-            AmostrasPorCanal: totalAmostras,
+            Quadros: frames,
+            Amostras: totalAmostras,
             DuracaoMs: frames * 1000.0 / formato.TaxaAmostragem,
-            RmsNormalizado: rms,
+            RmsLinear: rms,
             RmsDbFs: ParaDbFs(rms),
-            PicoNormalizado: maximo,
+            PicoLinear: maximo,
             PicoDbFs: ParaDbFs(maximo),
-            Clipping: clipping,
-            ProporcaoClipping: proporcaoClipping,
-            MediaCanalMono: media,
+            AmostrasClipadas: clipping,
+            PercentualClipado: proporcaoClipping,
+            OffsetDc: media,
             AmostrasInvalidas: invalidas,
-            BytesDescartados: audio.Length - bytesCompletos);
+            BytesIgnoradosNoFim: audio.Length - bytesCompletos);
     }
 
     /// <summary>

@@ -79,3 +79,16 @@ internal static class CatalogoModelosWhisper
         return (int)Obter(tipo).Tipo;
     }
 }
+
+/// <summary>
+/// The first five values index the catalog's list in order; a value with no entry there falls back to the default.
+/// </summary>
+internal enum TipoModeloWhisper
+{
+    Base,
+    Small,
+    Medium,
+    LargeV3Turbo,
+    LargeV3,
+    QwenAsrGgufHibridoOuro17B
+}

@@ -484,3 +484,31 @@ public sealed class CondicionadorAudioMusica
         return 20.0 * Math.Log10(ganho);
     }
 }
+
+/// <summary>
+/// Levels of one conditioned block, in dBFS (null where the block was silent or empty) and dB.
+/// </summary>
+public sealed record MetricasCondicionamentoAudioMusica(
+    int Frames,
+    long AmostrasAnalisadas,
+    TimeSpan Duracao,
+    double? RmsEntradaDbFs,
+    double? PicoEntradaDbFs,
+    double? RmsSaidaDbFs,
+    double? PicoSaidaDbFs,
+    double GanhoAlvoDb,
+    double GanhoInicialDb,
+    double GanhoMedioDb,
+    double GanhoFinalDb,
+    double ReducaoMaximaLimitadorDb,
+    long AmostrasLimitadas,
+    long AmostrasEntradaInvalidas,
+    bool Silencioso);
+
+/// <summary>
+/// The conditioned copy of a block, in the conditioner's format, with its metrics.
+/// </summary>
+public sealed record ResultadoCondicionamentoAudioMusica(
+    byte[] Audio,
+    WaveFormat Formato,
+    MetricasCondicionamentoAudioMusica Metricas);

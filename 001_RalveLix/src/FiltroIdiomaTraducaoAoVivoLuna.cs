@@ -42,3 +42,7 @@ internal sealed record PlanoSaidaFiltroIdiomaTraducaoAoVivo(
     IReadOnlyList<GrupoTextoFiltroIdiomaTraducaoAoVivo> Grupos,
     bool RomperHistoricoAposBloco,
     bool DescartarSobreposicaoAudio) { }
+
+internal enum MotivoFiltroIdiomaAoVivo
+{
+}

@@ -531,9 +531,9 @@ internal sealed class GerenciadorArmazenamentoModelos
                 definicao.BytesEstimados,
                 bytes,
                 completo
-                    ? EstadoArmazenamentoModelo.Instalado
+                    ? EstadoArmazenamentoModelo.Completo
                     : EstadoArmazenamentoModelo.Incompleto,
-                Removivel: true));
+                removivel: true));
         }
 
         IReadOnlyList<string> temporarios = EnumerarAlvosTemporarios(cancellationToken);
@@ -547,7 +547,7 @@ internal sealed class GerenciadorArmazenamentoModelos
                 0,
                 bytesTemporarios,
                 EstadoArmazenamentoModelo.Temporario,
-                Removivel: true));
+                removivel: true));
         }
 
         return new InventarioArmazenamentoModelos(Array.AsReadOnly(itens.ToArray()));

@@ -191,3 +191,16 @@ internal sealed class RegistroUsoArmazenamentoModelos :
         GC.SuppressFinalize(this);
     }
 }
+
+internal enum TipoAlvoArmazenamentoModelo
+{
+    Arquivo,
+    Pasta
+}
+
+internal enum EstadoArmazenamentoModelo
+{
+    Completo,
+    Incompleto,
+    Temporario
+}

@@ -75,11 +75,11 @@ internal sealed class GerenciadorModeloM2M100
     {
         return new ConfiguracaoArtefatosM2M100(
             pastaModelo,
-            caminhoEncoder: ObterCaminho(TipoArtefatoModeloM2M100.Encoder),
-            caminhoDecoder: ObterCaminho(TipoArtefatoModeloM2M100.Decoder),
-            caminhoSentencePiece: ObterCaminho(TipoArtefatoModeloM2M100.SentencePiece),
-            caminhoVocabulario: ObterCaminho(TipoArtefatoModeloM2M100.Vocabulario),
-            caminhoTokensAdicionados: ObterCaminho(TipoArtefatoModeloM2M100.TokensAdicionados));
+            CaminhoEncoder: ObterCaminho(TipoArtefatoModeloM2M100.Encoder),
+            CaminhoDecoder: ObterCaminho(TipoArtefatoModeloM2M100.Decoder),
+            CaminhoSentencePiece: ObterCaminho(TipoArtefatoModeloM2M100.SentencePiece),
+            CaminhoVocabulario: ObterCaminho(TipoArtefatoModeloM2M100.Vocabulario),
+            CaminhoTokensAdicionados: ObterCaminho(TipoArtefatoModeloM2M100.TokensAdicionados));
     }
 
     /// <summary>
@@ -260,7 +260,7 @@ internal sealed class GerenciadorModeloM2M100
                 return Falha(artefato, caminho, "SHA-256 divergente");
             }
 
-            return new ResultadoValidacaoArtefatoM2M100(artefato, caminho, true);
+            return new ResultadoValidacaoArtefatoM2M100(artefato, caminho, true, null);
         }
         catch (OperationCanceledException)
         {

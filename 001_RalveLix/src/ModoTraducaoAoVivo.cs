@@ -99,3 +99,14 @@ internal static class CatalogoModosTraducaoAoVivo
     internal static int ObterIndice(ModoTraducaoAoVivo modo)
         => (int)Obter(modo).Modo;
 }
+
+/// <summary>
+/// Values index CatalogoModosTraducaoAoVivo in order; names match the stored settings keys.
+/// </summary>
+internal enum ModoTraducaoAoVivo
+{
+    SemTraducaoPortugues,
+    SemTraducaoIngles,
+    PortuguesParaIngles,
+    InglesParaPortugues
+}

@@ -182,3 +182,20 @@ internal static class PoliticaFonteWhisperMusica
         };
     }
 }
+
+/// <summary>
+/// Names match ConfiguracaoApp.FonteWhisperMusica.
+/// </summary>
+internal enum FonteWhisperMusica
+{
+    Automatico,
+    Vocal,
+    MixOriginal
+}
+
+internal enum AlteracaoFonteWhisperMusica
+{
+    CarregamentoPreferencias,
+    FonteHabilitada,
+    SeparacaoDesmarcada
+}

@@ -83,3 +83,12 @@ internal static class CatalogoProvedoresTraducaoAoVivo
         return (int) Obter(provedor).Provedor;
     }
 }
+
+/// <summary>
+/// Values index CatalogoProvedoresTraducaoAoVivo in order; names match the stored settings keys.
+/// </summary>
+internal enum ProvedorTraducaoAoVivo
+{
+    Microsoft,
+    M2M100Local
+}

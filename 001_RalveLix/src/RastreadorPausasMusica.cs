@@ -605,3 +605,13 @@ public sealed class RastreadorPausasMusica
             throw new ArgumentOutOfRangeException(nameof(opcoes.DuracaoConfirmacaoPausa));
     }
 }
+
+public enum EstadoRastreadorPausasMusica
+{
+    Inativo,
+    AguardandoVocal,
+    ConfirmandoInicio,
+    VocalAtivo,
+    ConfirmandoPausa,
+    PausaConfirmada
+}

@@ -37,3 +37,15 @@ public sealed class OpcoesRastreadorTemporalMusica
     /// </summary>
     public double LimiarAceitacao { get; init; } = 0.60;
 }
+
+public enum EstadoRastreamentoMusica
+{
+    SemVoz,
+    SemCorrespondencia,
+    Candidata,
+    Pendente,
+    Confirmado,
+    Reafirmado,
+    Rejeitado,
+    Incompativel
+}

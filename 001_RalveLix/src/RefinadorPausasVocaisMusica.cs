@@ -55,4 +55,16 @@ namespace RalveLix
         public double AumentoRetomadaBandaVocal { get; init; } = 0.018d;
         public TimeSpan TempoRespostaReferenciaPausa { get; init; } = TimeSpan.FromSeconds(2.5d);
     }
+
+    public enum RazaoRefinamentoPausaVocalMusica
+    {
+        SemReferencia,
+        EvidenciaVocalBase,
+        StemVocal,
+        QuedaRelativa,
+        ContinuidadeAcustica,
+        RetomadaEmConfirmacao,
+        RetomadaAcustica,
+        PausaMantida
+    }
 }

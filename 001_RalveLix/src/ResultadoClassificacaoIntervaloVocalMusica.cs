@@ -17,3 +17,10 @@ public readonly record struct ResultadoClassificacaoIntervaloVocalMusica(
     double CoberturaPalavrasUteis,
     string TextoReconhecidoNormalizado,
     string ReferenciaMaisProximaNormalizada);
+
+public enum ClassificacaoIntervaloVocalMusica
+{
+    Incerto,
+    Letra,
+    FalaExtra
+}

@@ -6,3 +6,13 @@ namespace RalveLix;
 internal readonly record struct ResultadoDesprotecaoCredencial(
     string Valor,
     EstadoCredencialPersistida Estado);
+
+/// <summary>
+/// Vazia: nothing stored; Protegida: read back from its protected form; Ilegivel: stored, but it could not be unprotected for this user.
+/// </summary>
+internal enum EstadoCredencialPersistida
+{
+    Vazia,
+    Protegida,
+    Ilegivel
+}

@@ -21,3 +21,14 @@ public sealed record ResultadoEstabilizacaoLexicalMusica(
     string Detalhe,
     int HipotesesConsideradas,
     bool JanelaCompleta);
+
+public enum MotivoEstabilizacaoLexicalMusica
+{
+    AguardandoAquecimento,
+    ConsensoDuranteAquecimento,
+    ConsensoDoisDeTres,
+    SemConsensoSuficiente,
+    HipoteseAtualVazia,
+    DescontinuidadeDetectada,
+    ReiniciadoManualmente
+}

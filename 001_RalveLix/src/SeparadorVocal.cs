@@ -64,3 +64,12 @@ internal sealed record MetricasConversaoStemVocal(
     private static double? ConverterParaDbFs(double valor) =>
         double.IsFinite(valor) && valor > 0 ? 20.0 * Math.Log10(valor) : null;
 }
+
+/// <summary>
+/// Names match ConfiguracaoApp.ModeloSeparacaoVocalMusica.
+/// </summary>
+internal enum TipoModeloSeparacaoVocal
+{
+    SpleeterFp16,
+    UvrMdxNetVocFt
+}

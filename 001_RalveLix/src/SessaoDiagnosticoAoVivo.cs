@@ -877,3 +877,11 @@ public sealed class SessaoDiagnosticoAoVivo : IAsyncDisposable
 
     private sealed record InfoDiretorio(string Caminho, DateTime AlteradoUtc, long Bytes, bool Ativa);
 }
+
+public enum ResultadoRegistroDiagnosticoAoVivo
+{
+    Aceito,
+    FilaCheia,
+    DadosInvalidos,
+    SessaoFinalizada
+}

@@ -1527,3 +1527,14 @@ public sealed class SessaoDiagnosticoMusica : IAsyncDisposable
         FormatoAudioDiagnostico Formato,
         DateTimeOffset RegistradoUtc);
 }
+
+public enum ResultadoEnfileiramentoDiagnostico
+{
+    Aceito,
+    FilaCheia,
+    DadosInvalidos,
+    SessaoFinalizada,
+    ForaDaDuracaoConfigurada,
+    FormatoNaoSuportado,
+    FaixasNaoAlinhadas
+}
