@@ -11,8 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Threading;               // ← necessário para Volatile, Interlocked
-using ModeloIdioma = Scribelyrics.Internos.Servicos.ModeloIdioma;
-using Scribelyrics.Internos.Servicos;
 using System.Threading.Channels;      // ← necessário para Channel<T>
 
 

@@ -73,13 +73,4 @@ public partial class MainWindow : Window
         AmostraAtividadeVocalMusica Amostra,
         ResultadoAtividadeVocalMusica DetectorBase,
         ResultadoRefinamentoPausaVocalMusica Refinado);
-
-    // Bloco de captura para a observação passiva (shadow); por ser passiva,
-    // não pode adiar o fluxo vocal ao vivo.
-    private sealed partial record BlocoNemotronShadowMusica(
-        long SequenciaCaptura,
-        long GeracaoAudio,
-        byte[] Audio,
-        WaveFormat Formato,
-        DateTimeOffset RecebidoUtc);
 }

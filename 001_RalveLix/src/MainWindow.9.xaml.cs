@@ -10,10 +10,8 @@ using System.Windows.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using RalveLix.Services;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;
-using AppLogger = RalveLix.Services.Logger;
 using Microsoft.Win32;
 using System.Text.Json;
 

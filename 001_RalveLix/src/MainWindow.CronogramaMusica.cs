@@ -6,8 +6,6 @@ using System.Threading.Channels;
 using System.Net.Http;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
-using RalveLix.Dependencies;
-using RalveLix.Asr;
 using SIO = System.IO;
 using Microsoft.Win32;
 

@@ -8,7 +8,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
-using RalveLix.Models;
 using NAudio.Wave;
 
 namespace RalveLix;

@@ -4,10 +4,8 @@ using System.Threading.Channels;
 using System.Net.Http;
 using SIO = System.IO;
 using Microsoft.Win32;
-using RalveLix.Dependencies;
 using System.Buffers.Binary;
 using System.Text.Json;
-using RalveLix.Asr;
 
 namespace RalveLix;
 

@@ -328,13 +328,6 @@ public partial class MainWindow : Window
         BtnPararCaptura_Click(sender, e);
     }
 
-    private sealed record BlocoNemotronShadowMusica(
-        long SequenciaCaptura,
-        long GeracaoAudio,
-        byte[] Audio,
-        WaveFormat Formato,
-        DateTimeOffset RecebidoUtc);
-
     /// <summary>
     /// True only while the session flag is set, a queue exists and the worker task has not
     /// finished. A worker that ended or failed reads as inactive.
