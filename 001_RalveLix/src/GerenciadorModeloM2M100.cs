@@ -42,6 +42,18 @@ internal sealed class GerenciadorModeloM2M100
     }
 
     /// <summary>
+    /// Cria a instância do app em <c>pastaModelos/m2m100-418m-int8</c>, com o catálogo oficial e
+    /// download HTTP próprio.
+    /// </summary>
+    internal static GerenciadorModeloM2M100 Criar(string pastaModelos)
+    {
+        return new GerenciadorModeloM2M100(
+            ResolverPastaModelo(pastaModelos),
+            artefatosOficiais,
+            BaixarArquivoPadraoAsync);
+    }
+
+    /// <summary>
     /// Cria uma instância para testes com um catálogo e downloader falsos.
     /// </summary>
     internal static GerenciadorModeloM2M100 CriarParaTestes(

@@ -45,9 +45,9 @@ public static class LeitorReplayDiagnosticoMusica
         var manifestoJson = await File.ReadAllTextAsync(caminhoManifesto, cancellationToken);
         using var manifesto = JsonDocument.Parse(manifestoJson);
         var raiz = manifesto.RootElement;
-        // A manifest without a readable integer schemaVersion counts as version 1.
-        var versao = ObterInt32(raiz, "schemaVersion") ?? 1;
-        if (!raiz.TryGetProperty("arquivos", out var arquivos) || arquivos.ValueKind != JsonValueKind.Object)
+        // A manifest without a readable integer versaoEsquema counts as version 1.
+        var versao = ObterInt32(raiz, "versaoEsquema") ?? 1;
+        if (!raiz.TryGetProperty("documentos", out var arquivos) || arquivos.ValueKind != JsonValueKind.Object)
             throw new InvalidDataException("O manifesto não contém o mapa de arquivos.");
 
         // When the manifest names no events file, "eventos.ndjson" in the session folder is used.
@@ -146,9 +146,9 @@ public static class LeitorReplayDiagnosticoMusica
                 // all together.
                 var inicioMs = ObterDouble(item, "inicioMs") ?? -1;
                 var duracaoMs = ObterDouble(item, "duracaoMs") ?? -1;
-                var ordem = ObterInt64(item, "ordem") ?? -1;
-                var offset = ObterInt64(item, "offsetDadosBytes") ?? -1;
-                var bytes = ObterInt32(item, "bytes") ?? -1;
+                var ordem = ObterInt64(item, "blocoOrdem") ?? -1;
+                var offset = ObterInt64(item, "offsetGravacaoBytes") ?? -1;
+                var bytes = ObterInt32(item, "tamanhoBytes") ?? -1;
                 // Offsets and start times may be zero, but the block size and the sample rate,
                 // block alignment and bytes-per-second must be strictly positive.
                 if (ordem < 0 || inicioMs < 0 || duracaoMs < 0 || offset < 0 || bytes <= 0 ||
@@ -157,7 +157,7 @@ public static class LeitorReplayDiagnosticoMusica
                 blocos.Add(new BlocoAudioContinuoReplayDiagnosticoMusica(
                     numeroLinha,
                     ordem,
-                    ObterData(item, "instanteUtc"),
+                    ObterData(item, "registradoUtc"),
                     TimeSpan.FromMilliseconds(inicioMs),
                     offset,
                     bytes,
@@ -225,12 +225,12 @@ public static class LeitorReplayDiagnosticoMusica
                     numeroLinha,
                     ObterInt32(item, "schemaVersion") ?? 1,
                     tipo,
-                    ObterInt64(item, "ordem"),
+                    ObterInt64(item, "eventoOrdem"),
                     ObterData(item, "instanteUtc"),
                     inicioMs is { } valor && double.IsFinite(valor) && valor >= 0
                         ? TimeSpan.FromMilliseconds(valor)
                         : null,
-                    ObterInt64(item, "sequencia"),
+                    ObterInt64(item, "sequenciaOrigem"),
                     new ReadOnlyDictionary<string, string>(dados)));
             }
             catch (JsonException ex)
@@ -288,8 +288,8 @@ public static class LeitorReplayDiagnosticoMusica
         }
 
         return new SnapshotLetrasDiagnosticoMusica(
-            ObterInt32(raiz, "schemaVersion") ?? 1,
-            ObterData(raiz, "criadaUtc") ?? DateTimeOffset.MinValue,
+            ObterInt32(raiz, "versaoEsquema") ?? 1,
+            ObterData(raiz, "criadoUtc") ?? DateTimeOffset.MinValue,
             ObterString(raiz, "algoritmoHash") ?? "sha256-utf8-lf",
             letras);
     }
@@ -335,17 +335,17 @@ public static class LeitorReplayDiagnosticoMusica
     /// supply their own defaults.
     /// </summary>
     private static int? ObterInt32(JsonElement item, string nome) =>
-        item.TryGetProperty(nome, out var valor) && valor.TryGetInt32(out var numero)
+        item.TryGetProperty(nome, out var valor) && valor.ValueKind == JsonValueKind.Number && valor.TryGetInt32(out var numero)
             ? numero
             : null;
 
     private static long? ObterInt64(JsonElement item, string nome) =>
-        item.TryGetProperty(nome, out var valor) && valor.TryGetInt64(out var numero)
+        item.TryGetProperty(nome, out var valor) && valor.ValueKind == JsonValueKind.Number && valor.TryGetInt64(out var numero)
             ? numero
             : null;
 
     private static double? ObterDouble(JsonElement item, string nome) =>
-        item.TryGetProperty(nome, out var valor) && valor.TryGetDouble(out var numero)
+        item.TryGetProperty(nome, out var valor) && valor.ValueKind == JsonValueKind.Number && valor.TryGetDouble(out var numero)
             ? numero
             : null;
 

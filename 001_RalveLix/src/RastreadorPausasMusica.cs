@@ -606,10 +606,14 @@ public sealed class RastreadorPausasMusica
     }
 }
 
+/// <summary>
+/// AguardandoVocal is the default, so a new tracker starts waiting for voice; Inativo is the name
+/// MainWindow reads for that same state.
+/// </summary>
 public enum EstadoRastreadorPausasMusica
 {
-    Inativo,
     AguardandoVocal,
+    Inativo = AguardandoVocal,
     ConfirmandoInicio,
     VocalAtivo,
     ConfirmandoPausa,

@@ -53,11 +53,12 @@ internal sealed class SeparadorVocalSpleeter :
             providerEfetivo: "cpu",
             DetectorCudaSherpaOnnx.AvaliarSinais(
                 OperatingSystem.IsWindows(),
-                cudaProviderDisponivel: false,
-                runtimeNativoDisponivel: false,
-                driverCudaPresente: false,
-                caminhoRuntime: null,
-                razao: "o Spleeter permanece em CPU por compatibilidade"))
+                gpuNvidiaDetectada: false,
+                runtimeCudaImplantado: false,
+                bibliotecasCudaCarregaveis: false,
+                nomeGpu: null,
+                pastaRuntime: null,
+                detalheFalha: "o Spleeter permanece em CPU por compatibilidade"))
     {
     }
 
@@ -235,14 +236,14 @@ internal sealed class SeparadorVocalSpleeter :
         cronometro.Stop();
 
         return new ResultadoSeparacaoVocal(
-            AudioVocalSeparado: wav,
-            FormatoVocal: new WaveFormat(taxaSaida, 16, 2),
-            TempoSeparacao: cronometro.Elapsed,
-            DuracaoSegundos: duracaoSegundos,
-            PulouSom: false,
-            MensagemFallback: null,
+            AudioVocal: wav,
+            Formato: new WaveFormat(taxaSaida, 16, 2),
+            TempoProcessamento: cronometro.Elapsed,
+            DuracaoAudio: duracaoSegundos,
+            UsouFallback: false,
+            MotivoFallback: null,
             Modelo: Modelo,
-            ConversaoFloatParaWav: conversao);
+            MetricasConversao: conversao);
     }
 
     public void Dispose()
@@ -428,18 +429,18 @@ internal sealed class SeparadorVocalSpleeter :
             ? Math.Sqrt(somaQuadrados / totalAmostras)
             : 0.0;
         var metricas = new MetricasConversaoStemVocal(
-            TotalAmostrasIndividuais: totalAmostras,
+            TotalAmostras: totalAmostras,
             AmostrasNaoFinitas: naoFinitas,
-            AmostrasAcimaPadraoUnitario: acimaUnitario,
-            AmostrasAcimaLimitadorOmbro: acimaThreshold,
-            PicoAbsolutoBruto: picoBruto,
-            PicoReferenciaLimitador: picoReferencia,
-            PicoAbsolutoFinal: picoFinal,
-            RmsBrutoDbfs: rmsBruto,
-            RmsFinalDbfs: totalAmostras > 0
+            AmostrasQueExcediamPcm: acimaUnitario,
+            AmostrasLimitadasSuavemente: acimaThreshold,
+            PicoAntesLinear: picoBruto,
+            PicoRobustoAntesLinear: picoReferencia,
+            PicoDepoisLinear: picoFinal,
+            RmsAntesLinear: rmsBruto,
+            RmsDepoisLinear: totalAmostras > 0
                 ? Math.Sqrt(somaQuadradosFinal / totalAmostras)
                 : 0.0,
-            ReducaoLimitadorDb: reducaoDb);
+            GanhoHeadroomDb: reducaoDb);
         return (buffer, metricas);
     }
 

@@ -851,7 +851,7 @@ public sealed class SessaoDiagnosticoMusica : IAsyncDisposable
                             ordem = 1,
                             tipo = evento.Tipo,
                             eventoOrdem = evento.Ordem,
-                            registradoUtc = evento.RegistradoUtc,
+                            instanteUtc = evento.RegistradoUtc,
                             inicioMs = evento.Inicio?.TotalMilliseconds,
                             sequenciaOrigem = evento.SequenciaOrigem,
                             dados = evento.Dados,

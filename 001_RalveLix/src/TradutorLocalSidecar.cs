@@ -26,6 +26,7 @@ internal sealed class TradutorLocalSidecar : ITradutorTextoAoVivo
     private readonly Task tarefaLeitura;
     private long ultimoId;
     private volatile string ultimaLinhaErro = "";
+    private volatile InvalidOperationException? falhaEncerramento;
     private int descartado;
 
     /// <summary>
@@ -106,6 +107,10 @@ internal sealed class TradutorLocalSidecar : ITradutorTextoAoVivo
         pendentes[id] = resposta;
         try
         {
+            // Worker já encerrado: a leitura não responderá mais esta solicitação.
+            if (falhaEncerramento is { } falha)
+                throw falha;
+
             string linha = JsonSerializer.Serialize(new
             {
                 type = "translate",
@@ -196,6 +201,7 @@ internal sealed class TradutorLocalSidecar : ITradutorTextoAoVivo
 
         // Saída encerrada: nada mais será respondido.
         var falha = new InvalidOperationException(await DescreverEncerramentoAsync().ConfigureAwait(false));
+        falhaEncerramento = falha;
         pronto.TrySetException(falha);
         foreach (long id in pendentes.Keys)
         {
