@@ -12,7 +12,7 @@ namespace RalveLix
         /// earlier stages produce; the finally block always tears down and restores the interface
         /// even when a stage throws.
         /// </summary>
-        private async void btnPararCaptura_Click(object sender, RoutedEventArgs e)
+        private async void BtnPararCaptura_Click(object sender, RoutedEventArgs e)
         {
             // Reentrancy guard: async void lets a second click or window close run while this one
             // is suspended at an await.

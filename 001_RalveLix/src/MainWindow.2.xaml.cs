@@ -557,20 +557,6 @@ public partial class MainWindow : Window
         TimeSpan processamento,
         TimeSpan esperaFila)
     {
-        var textoParaEnviar = string.Empty;
-        var produziuPedidoHolyrics = false;
-        var chamouAgendamentoHolyrics = false;
-        var atualizouPosicao = false;
-        var atualizouPagina = false;
-        var interfaceDescartouDecisao = false;
-        var motivoAplicacao = "nenhuma alteracao de bloco";
-        string? motivoSupressaoHolyrics = null;
-        const string origemPedidoHolyrics = "alinhamento-qwen-continuo";
-        var blocoParaEnviar = (ChaveBlocoLetraMusica?)null;
-        var indiceMusicaAntes = -1;
-        var inicioBlocoAntes = -1;
-        var indiceMusicaDepois = -1;
-        var inicioBlocoDepois = -1;
         var hipoteseAceitaExibicao = qwenIgnoradoPorQuaseSilencio
             ? "(janela quase silenciosa; Qwen não acionado)"
             : filtroIdioma.FoiBloqueado
@@ -596,157 +582,62 @@ public partial class MainWindow : Window
             }
         }
 
-        await Dispatcher.InvokeAsync(() =>
+        // The UI step runs in ea.AplicarDecisaoNaInterface (MainWindow.10) against this window's
+        // state; its after-values are read back below.
+        var aplicacao = new ea
         {
-            // The song list may have changed between analysis and this UI pass; comparing by
-            // reference discards decisions computed for a different list.
-            if (!ReferenceEquals(musicaAtualLol, musicaPagina))
-            {
-                interfaceDescartouDecisao = true;
-                motivoAplicacao = "músicas trocadas desde a análise; decisão descartada";
-                return;
-            }
-
-            // Rechecked on the UI thread because generation, mode or resync state may have changed
-            // while the window was being analysed.
-            if (janela.GeracaoAudio != Interlocked.Read(ref geracaoAudioMusica) ||
-                !modoMusicaAtivo ||
-                !UsarPipelineContinuoMusica ||
-                Volatile.Read(ref ressincronizacaoAcompanhamentoContinuoEmAndamento) != 0)
-            {
-                interfaceDescartouDecisao = true;
-                motivoAplicacao = ObterMotivoDescarteInterfaceContinuo(janela.GeracaoAudio);
-                return;
-            }
-
-            indiceMusicaAntes = indiceMusicaAtualLol;
-            inicioBlocoAntes = inicioBlocoAtualLol;
-
-            var blocoSugerido = decisaoPagina.SlideSugerido.HasValue
-                ? mapaLetraAcompanhamentoContinuo[decisaoPagina.SlideSugerido.Value]
-                : posicaoParaAplicar;
-            var blocoConfirmado = mapaLetraAcompanhamentoContinuo[decisao.IndiceLinhaAtual];
-
-            // Primeiro publica a posição confirmada/estabilizada. A página só depois é alterada.
-            PublicarResultadoMusica(
-                blocoConfirmado.Musica,
-                blocoConfirmado.IndiceSlide,
-                decisao.Score,
-                texto,
-                janela.Sequencia,
-                origemPedidoHolyrics,
-                janela.Inicio,
-                janela.Fim);
-            atualizouPosicao = true;
-
-            if (decisaoPagina.DeveAtualizarPagina)
-            {
-                var indicePublicado = _indiceMusicaCorrente;
-                var inicioBlocoPublicado = _inicioSlideCorrente;
-                var linhaTransicaoParcial = TransicaoParcialDevePreservarLinhaAtual(
-                    indicePublicado,
-                    inicioBlocoPublicado,
-                    blocoSugerido.Musica,
-                    blocoSugerido.IndiceSlide,
-                    blocoConfirmado.Musica,
-                    blocoConfirmado.IndiceSlide,
-                    decisaoPagina);
-                PublicarBlocoMusica(
-                    blocoSugerido.Musica,
-                    blocoSugerido.IndiceSlide,
-                    decisao.Score,
-                    texto,
-                    janela.Sequencia,
-                    origemPedidoHolyrics,
-                    janela.Inicio,
-                    janela.Fim,
-                    aplicarTimer: true,
-                    linhaConfirmadaPreservada: linhaTransicaoParcial);
-                // A block request is only queued when publishing actually moved the current song
-                // or block start; an unchanged block just records that scheduling was called.
-                var enviouBlocoHolyrics = _indiceMusicaCorrente != indicePublicado
-                    || _inicioSlideCorrente != inicioBlocoPublicado;
-                var assinaturaBlocoSugerido = IdentidadeBlocoLyricsMusica.AssinaturaLocal(
-                    blocoSugerido.Musica,
-                    blocoSugerido.IndiceSlide);
-                blocoParaEnviar = ChaveBlocoLetraMusica.Criar(assinaturaBlocoSugerido, blocoSugerido.IndiceSlide);
-
-                if (enviouBlocoHolyrics)
-                {
-                    // With no current song the target line is the suggested slide itself;
-                    // otherwise it is one page ahead, capped at the song's last slide.
-                    var linhaPagina = _indiceMusicaCorrente < 0
-                        ? blocoSugerido.IndiceSlide
-                        : Math.Min(
-                            blocoSugerido.IndiceSlide + GetLinhasPorPagina(),
-                            blocoSugerido.Musica.Slides.Count - 1);
-                    linhaTransicaoParcial ??= _indiceMusicaCorrente >= 0
-                        ? _linhaConfirmadaOriginalNoBlocoCorrente
-                        : blocoSugerido.IndiceSlide < inicioBlocoAntes &&
-                        blocoSugerido.IndiceSlide < inicioBlocoPublicado &&
-                        !ObterLinhaTransicaoParcial(
-                            inicioBlocoPublicado,
-                            blocoConfirmado.IndiceSlide,
-                            linhaPagina,
-                            out _)
-                            ? blocoConfirmado.IndiceSlide
-                            : null;
-                    // Holyrics não possui uma operação atômica "selecionar versão N e linha M".
-                    EnfileirarMensagemHolyrics(
-                        blocoSugerido.Musica.Titulo,
-                        musicaAutoAguardarFimDaMusica: false,
-                        assinaturaMiniPainelMusica: assinaturaBlocoSugerido,
-                        indiceLinhaAlvo: linhaPagina,
-                        indiceLinhaConfirmada: linhaTransicaoParcial);
-                    produziuPedidoHolyrics = true;
-                }
-                else
-                {
-                    chamouAgendamentoHolyrics = true;
-                }
-
-                atualizouPagina = true;
-                motivoAplicacao = decisaoPagina.GatilhoPagina?.Motivo ?? "troca de página aplicada";
-            }
-            else if (avaliacaoCandidataPagina.Elegivel)
-            {
-                motivoAplicacao = "candidata elegível aguarda o tempo mínimo de visibilidade";
-            }
-            else
-            {
-                motivoAplicacao = decisaoPagina.Motivo;
-            }
-
-            indiceMusicaDepois = _indiceMusicaCorrente;
-            inicioBlocoDepois = _inicioSlideCorrente;
-        });
+            bir = this,
+            janela = janela,
+            texto = texto,
+            filtroIdioma = filtroIdioma,
+            estabilizacaoLexical = estabilizacaoLexical,
+            decisao = decisao,
+            candidata = candidata,
+            posicaoParaAplicar = posicaoParaAplicar,
+            decisaoPagina = decisaoPagina,
+            musicaPagina = musicaPagina,
+            avaliacaoCandidataPagina = avaliacaoCandidataPagina,
+            qwenIgnoradoPorQuaseSilencio = qwenIgnoradoPorQuaseSilencio,
+            processamento = processamento,
+            esperaFila = esperaFila,
+            hipoteseAceitaExibicao = hipoteseAceitaExibicao,
+            textoEstavelExibicao = textoEstavelExibicao,
+            textoParaEnviar = string.Empty,
+            motivoAplicacao = "nenhuma alteracao de bloco",
+            origemPedidoHolyrics = "alinhamento-qwen-continuo",
+            indiceMusicaAntes = -1,
+            inicioBlocoAntes = -1,
+            indiceMusicaDepois = -1,
+            inicioBlocoDepois = -1
+        };
+        await Dispatcher.InvokeAsync(aplicacao.AplicarDecisaoNaInterface);
 
         // A discarded decision that would have changed the page is logged as a suppressed request,
         // so the diagnostics show the page change that never reached the projector.
-        if (interfaceDescartouDecisao)
+        if (aplicacao.interfaceDescartouDecisao)
         {
             if (decisaoPagina.DeveAtualizarPagina)
             {
-                motivoSupressaoHolyrics = motivoAplicacao;
-                RegistrarPedidoHolyricsSuprimidoDiagnosticoMusica(null, janela.GeracaoAudio, $"troca de pagina nao aplicada: {motivoAplicacao}");
+                aplicacao.motivoSupressaoHolyrics = aplicacao.motivoAplicacao;
+                RegistrarPedidoHolyricsSuprimidoDiagnosticoMusica(null, janela.GeracaoAudio, $"troca de pagina nao aplicada: {aplicacao.motivoAplicacao}");
             }
         }
-        if (produziuPedidoHolyrics && motivoSupressaoHolyrics is not null)
-            RegistrarPedidoHolyricsSuprimidoDiagnosticoMusica(blocoParaEnviar, janela.GeracaoAudio, motivoSupressaoHolyrics);
+        if (aplicacao.produziuPedidoHolyrics && aplicacao.motivoSupressaoHolyrics is not null)
+            RegistrarPedidoHolyricsSuprimidoDiagnosticoMusica(aplicacao.blocoParaEnviar, janela.GeracaoAudio, aplicacao.motivoSupressaoHolyrics);
 
         return new ResultadoAplicacaoExibicaoContinuo(
-            interfaceDescartouDecisao,
-            motivoAplicacao,
-            indiceMusicaAntes,
-            inicioBlocoAntes,
-            indiceMusicaDepois,
-            inicioBlocoDepois,
-            atualizouPosicao,
-            atualizouPagina,
-            produziuPedidoHolyrics,
-            chamouAgendamentoHolyrics,
-            motivoSupressaoHolyrics,
-            blocoParaEnviar);
+            aplicacao.interfaceDescartouDecisao,
+            aplicacao.motivoAplicacao,
+            aplicacao.indiceMusicaAntes,
+            aplicacao.inicioBlocoAntes,
+            aplicacao.indiceMusicaDepois,
+            aplicacao.inicioBlocoDepois,
+            aplicacao.atualizouPosicao,
+            aplicacao.atualizouPagina,
+            aplicacao.produziuPedidoHolyrics,
+            aplicacao.chamouAgendamentoHolyrics,
+            aplicacao.motivoSupressaoHolyrics,
+            aplicacao.blocoParaEnviar);
     }
 
     private string ObterMotivoDescarteInterfaceContinuo(long geracaoEsperada)

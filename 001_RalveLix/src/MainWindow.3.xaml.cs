@@ -72,7 +72,7 @@ public partial class MainWindow : Window
                 {
                     inicioPaginaAtual = antecipadorPaginaContinuoMusica.InicioPagina;
                 }
-                ReiniciarAntecipadorPaginaAcompanhamentoContinuo(indiceAtual, reabrirSolicitacoesFinais: false, inicioPaginaOperacional: inicioPaginaAtual);
+                ReiniciarAntecipadorPaginaAcompanhamentoContinuo(indiceAtual, preservarInicioAtual: false, inicioPaginaExplicito: inicioPaginaAtual);
                 AtualizarEstadoAutoritativoAcompanhamentoContinuo(indiceAtual);
             }
 
@@ -157,11 +157,11 @@ public partial class MainWindow : Window
                         {
                             AgendarEnvioHolyricsMusica(
                                 textoBloco,
-                                numeroSlide: 0,
-                                blocoLetra: bloco,
-                                atrasoExtraMs: 0,
-                                forcar: false,
-                                motivoDiagnostico: "ressincronizacao-posicao-confirmada");
+                                geracaoEsperada,
+                                bloco,
+                                0,
+                                forcarReenvio: false,
+                                origem: "ressincronizacao-posicao-confirmada");
                             agendouHolyrics = true;
                         }
                     }
@@ -227,7 +227,7 @@ public partial class MainWindow : Window
             alinhadorIncrementalContinuoMusica?.ReposicionarManual(indiceGlobal);
             // The page antecipator is restarted at the slide itself; callers pass a slide already
             // snapped to a block start.
-            ReiniciarAntecipadorPaginaAcompanhamentoContinuo(indiceGlobal, reabrirSolicitacoesFinais: false, inicioPaginaOperacional: indiceSlide);
+            ReiniciarAntecipadorPaginaAcompanhamentoContinuo(indiceGlobal, preservarInicioAtual: false, inicioPaginaExplicito: indiceSlide);
             LimparNucleosAudioAcompanhamentoContinuo();
             // Windows already queued were cut from audio before the correction, so they are
             // counted as discarded rather than processed.
@@ -335,7 +335,7 @@ public partial class MainWindow : Window
             // the values are the ones just shown.
             ReposicionarAcompanhamentoContinuoMusica(indiceMusicaAtual, indiceSlideMusicaAtual);
             if (holyricsAtivo)
-                AgendarEnvioHolyricsMusica(texto, numeroSlide: 0, blocoLetra: bloco, atrasoExtraMs: 0, forcar: true, motivoDiagnostico: "troca-manual-musica");
+                AgendarEnvioHolyricsMusica(texto, 0, bloco, 0, forcarReenvio: true, origem: "troca-manual-musica");
         }
         finally
         {
@@ -466,11 +466,11 @@ public partial class MainWindow : Window
             if (holyricsAtivo && !string.IsNullOrWhiteSpace(texto))
                 AgendarEnvioHolyricsMusica(
                     texto,
-                    numeroSlide: 0,
-                    blocoLetra: bloco,
-                    atrasoExtraMs: 0,
-                    forcar: true,
-                    motivoDiagnostico: "correcao-manual-pagina");
+                    0,
+                    bloco,
+                    0,
+                    forcarReenvio: true,
+                    origem: "correcao-manual-pagina");
         }
         finally
         {

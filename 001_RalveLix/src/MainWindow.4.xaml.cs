@@ -422,7 +422,7 @@ private void PrepararNovaSessaoEnvioHolyricsMusica()
     Interlocked.Increment(ref geracaoPreflightHolyricsMusica);
 
     controleEnvioHolyricsMusica.Invalidar(
-        cancelarEnvioAtual: true);
+        limparUltimaEntrega: true);
 
     var mensagem = holyricsAtivo
         ? "Aguardando teste de conexão..."
@@ -471,10 +471,10 @@ private void BtnReenviarBlocoHolyricsMusica_Click(
 
     AgendarEnvioHolyricsMusica(
         texto,
-        delayMs: 0,
-        bloco: blocoAtual,
-        geracaoAtualizacao: 0,
-        motivoForcar: true,
+        0,
+        blocoAtual,
+        0,
+        forcarReenvio: true,
         origem: "reenvio-manual");
 }
 

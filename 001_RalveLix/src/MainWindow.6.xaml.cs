@@ -221,7 +221,7 @@ public partial class MainWindow : Window
                 DecisaoRastreamentoMusica decisaoSemTexto = RegistrarObservacaoVocalSemCorrespondencia(idObservacao, null, null, geracaoAudio);
                 RegistrarDecisaoWhisperDiagnosticoMusica(string.Empty, null, decisaoSemTexto, idObservacao, false,
                     indiceMusicaAtual, indiceSlideMusicaAtual, indiceInicioTelaMusica,
-                    indiceMusicaAtual, indiceSlideMusicaAtual, indiceInicioTelaMusica, false);
+                    indiceMusicaAtual, indiceSlideMusicaAtual, indiceInicioTelaMusica, false, false, false);
             }
 
             await Dispatcher.InvokeAsync(() =>
@@ -459,6 +459,7 @@ public partial class MainWindow : Window
         txtLetraDetectada.Clear();
         prgConfiancaMusica.Value = 0;
         txtConfiancaMusica.Text = "0%";
+        AtualizarListaLetraMusica();
     }
 
     private void AtualizarOrdemMusicas()
@@ -570,7 +571,7 @@ public partial class MainWindow : Window
                 textoWhisper, resultado, decisaoSemCorrespondencia, idObservacao, usarRecuperacao,
                 musicaAtual, slideAtual, paginaAtual,
                 musicaAtual, slideAtual, paginaAtual,
-                false);
+                false, false, false);
 
             return;
         }
@@ -660,7 +661,7 @@ public partial class MainWindow : Window
                 textoWhisper, resultado, decisao, idObservacao, usarRecuperacao,
                 musicaAtual, slideAtual, paginaAtual,
                 musicaAtual, slideAtual, paginaAtual,
-                false);
+                false, false, false);
 
             return;
         }
@@ -749,7 +750,7 @@ public partial class MainWindow : Window
                 textoWhisper, resultado, decisao, idObservacao, usarRecuperacao,
                 musicaAtual, slideAtual, paginaAtual,
                 resultado.IndiceMusica, resultado.IndiceSlide, resultadoAplicacao.paginaEnvioHolyrics,
-                true);
+                true, false, false);
 
             return;
         }
@@ -836,7 +837,9 @@ public partial class MainWindow : Window
         AtualizarEstadoHolyricsMusica(
             forcarReenvio
                 ? "Enviando bloco solicitado manualmente..."
-                : "Enviando bloco localizado...");
+                : "Enviando bloco localizado...",
+            null,
+            permitirReenvio: false);
 
         // Deliberately not awaited; the send runs in the background with the reserved version.
         _ = EnviarHolyricsMusicaSerialAsync(

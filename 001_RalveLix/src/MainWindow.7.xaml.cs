@@ -195,63 +195,18 @@ public partial class MainWindow : Window
         }
 
         AtualizarEstadoTranscricaoArquivo(EstadoTranscricaoArquivo.Preparando, "Convertendo o áudio para o formato de reconhecimento...");
-        // The conversion runs on a worker thread so the UI stays responsive. The token only stops
-        // the task from starting, not a conversion already in progress.
-        byte[] wavConvertido = await Task.Run(() => ConverterAudioParaWhisper(caminhoArquivo), cancellationToken);
+        // The conversion runs on a worker thread so the UI stays responsive; the token is checked
+        // before and after it, since a conversion in progress cannot be interrupted.
+        TranscricaoArquivo transcricao = new()
+        {
+            cancellationToken = cancellationToken,
+            janela = this,
+            caminhoArquivo = caminhoArquivo
+        };
+        transcricao.wavConvertido = await Task.Run(transcricao.ConverterAudio, cancellationToken);
 
         AtualizarEstadoTranscricaoArquivo(EstadoTranscricaoArquivo.Carregando, "Inicializando o mecanismo Whisper...");
-        if (modoMusicaAtivo && chkPromptMusica.IsChecked == true)
-            CriarPromptMusica();
-        await Task.Run(async () =>
-        {
-            using var factory = WhisperFactory.FromPath(CaminhoModeloSelecionado);
-
-            var builder = factory.CreateBuilder()
-                .WithLanguage("pt");
-            // The builder runs on a worker thread, so the checkbox and music-mode state are read
-            // through the Dispatcher. The prompt is built again here, and this value is the one
-            // passed to Whisper.
-            string? prompt = Dispatcher.Invoke(() =>
-                modoMusicaAtivo && chkPromptMusica.IsChecked == true ? CriarPromptMusica() : null);
-            if (!string.IsNullOrWhiteSpace(prompt))
-            {
-                builder = builder.WithPrompt(prompt);
-            }
-
-            using var processor = builder.Build();
-
-            using var ms = new MemoryStream(wavConvertido);
-
-            bool primeiroSegmento = true;
-
-            await foreach (var segmento in processor.ProcessAsync(ms, cancellationToken))
-            {
-                string texto = segmento.Text.Trim();
-
-                if (!string.IsNullOrWhiteSpace(texto))
-                {
-                    // The check sits inside the non-empty branch, so cancellation is noticed at
-                    // the next segment that has text, not in the middle of a segment.
-                    cancellationToken.ThrowIfCancellationRequested();
-                    Dispatcher.Invoke(() =>
-                    {
-                        // Segments are joined with a single space, without a leading space before
-                        // the first one. The flag is only changed on the worker thread, after
-                        // Invoke returns.
-                        if (!primeiroSegmento)
-                        {
-                            txtTranscricaoArquivo.AppendText(" ");
-                        }
-
-                        txtTranscricaoArquivo.AppendText(texto);
-                        txtTranscricaoArquivo.CaretIndex = txtTranscricaoArquivo.Text.Length;
-                        txtTranscricaoArquivo.ScrollToEnd();
-                    });
-
-                    primeiroSegmento = false;
-                }
-            }
-        }, cancellationToken);
+        await Task.Run(transcricao.TranscreverAsync, cancellationToken);
 
         AtualizarEstadoTranscricaoArquivo(EstadoTranscricaoArquivo.Concluido, "Transcrição concluída.");
     }
@@ -320,7 +275,7 @@ public partial class MainWindow : Window
         // This is set first so that handlers which fail during shutdown skip their message boxes.
         fechamentoEmAndamento = true;
         if (captura != null)
-            PararCaptura();
+            BtnPararCaptura_Click(this, new RoutedEventArgs());
 
         if (tarefaTempoReal != null)
         {
@@ -338,15 +293,16 @@ public partial class MainWindow : Window
             }
             catch (Exception ex)
             {
-                MostrarErroProcessoInterno(ex, "Falha ao finalizar a captura em echo");
+                txtStatus.Text = "Falha ao finalizar a captura em echo: " + ex.Message;
             }
         }
 
-        await PararTranscricaoArquivoAsync();
+        CancelarTranscricaoArquivoEmAndamento();
+        await AguardarTranscricaoArquivoFinalizarAsync();
 
-        if (tarefaProcessamentoMusica is { IsCompleted: false } tarefaMusica)
+        if (tarefaAcompanhamentoContinuoMusica is { IsCompleted: false } tarefaMusica)
         {
-            PararProcessamentoMusica();
+            _ = CancelarAcompanhamentoContinuoMusicaAsync();
             try
             {
                 // The music task gets two seconds. After a timeout it is still awaited without a
@@ -358,27 +314,19 @@ public partial class MainWindow : Window
             }
             catch (TimeoutException)
             {
-                AppendLog("Processamento de música não encerrou a tempo; aguardando liberação dos arquivos.");
+                txtStatus.Text = "Processamento de música não encerrou a tempo; aguardando liberação dos arquivos.";
                 await tarefaMusica;
             }
             catch (Exception ex)
             {
-                MostrarErroProcessoInterno(ex, "Falha ao finalizar o processamento de música");
+                txtStatus.Text = "Falha ao finalizar o processamento de música: " + ex.Message;
             }
         }
 
-        // The Nemotron instances are disposed only after the music task has stopped, so they are
-        // not disposed while still in use.
-        if (nemotronMusica is not null)
-        {
-            await nemotronMusica.DisposeAsync();
-        }
+        // The Nemotron comparison is shut down only after the music task has stopped, so it is not
+        // disposed while still in use.
+        await EncerrarNemotronShadowMusicaAsync(false, "fechamento-aplicacao", false);
 
-        if (nemotronModoHolyrics is not null)
-        {
-            await nemotronModoHolyrics.DisposeAsync();
-        }
-
-        GravarPreferencias();
+        SalvarConfiguracao();
     }
 }

@@ -282,7 +282,9 @@ namespace RalveLix
                     geracaoCancelada,
                     bloco.IndiceInicio + bloco.QuantidadeLinhas - 1,
                     bloco.IndiceInicio,
-                    bloco.IndiceInicio);
+                    bloco.IndiceInicio,
+                    false,
+                    false);
             }
         }
 
@@ -382,7 +384,9 @@ namespace RalveLix
                 plano.GeracaoAudio,
                 plano.BlocoAtual.IndiceInicio + plano.BlocoAtual.QuantidadeLinhas - 1,
                 plano.BlocoAtual.IndiceInicio,
-                plano.BlocoAtual.IndiceInicio);
+                plano.BlocoAtual.IndiceInicio,
+                false,
+                false);
 
             // Fire and forget: the caller is not held for the delay, and the scheduled run is
             // expected to check the version before turning the page.

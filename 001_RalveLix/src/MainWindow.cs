@@ -76,7 +76,7 @@ public partial class MainWindow : Window
                     AtualizarEstadoHolyricsMusica(
                         $"Bloco {blocoConfirmado.IndiceInicio + 1} entregue com sucesso.",
                         true,
-                        foiEnvio: true);
+                        permitirReenvio: false);
                 }
             }
             else if (!enviou && eraPedidoMaisRecente)
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
                 AtualizarEstadoHolyricsMusica(
                     "O Holyrics não confirmou o recebimento do bloco.",
                     false,
-                    foiEnvio: true);
+                    permitirReenvio: true);
             }
         }
         catch (Exception ex)
@@ -108,7 +108,7 @@ public partial class MainWindow : Window
                     AtualizarEstadoHolyricsMusica(
                         "Letra localizada; Holyrics não recebeu: " + mensagemSegura,
                         false,
-                        foiEnvio: true);
+                        permitirReenvio: true);
                 }
             }
             catch
@@ -132,7 +132,7 @@ public partial class MainWindow : Window
         controleEnvioHolyricsMusica.Invalidar(true);
         await travaEnvioHolyricsMusica.WaitAsync();
         travaEnvioHolyricsMusica.Release();
-        AtualizarEstadoHolyricsMusica("Sessão encerrada.", false, foiEnvio: false, limparAposSegundos: null);
+        AtualizarEstadoHolyricsMusica("Sessão encerrada.", false, permitirReenvio: false);
     }
 
     /// <summary>

@@ -357,7 +357,7 @@ namespace RalveLix
             // stopped by cancelling its token and completing its queue, and neither is ever
             // published.
             Task novaTarefa = Task.Run(() =>
-                ProcessarFilaAcompanhamentoContinuoMusicaAsync(
+                ProcessarAcompanhamentoContinuoMusicaAsync(
                     novaFila.Reader,
                     novoCancelamento.Token));
 

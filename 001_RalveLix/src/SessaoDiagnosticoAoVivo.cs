@@ -411,7 +411,7 @@ public sealed class SessaoDiagnosticoAoVivo : IAsyncDisposable
         if (bytesArquivoAtual > 0 && bytesArquivoAtual + quantidadeBytes > configuracao.TamanhoMaximoArquivoBytes)
         {
             // indiceArquivo counts from 1, so with MaximoArquivosPorSessao = 3 rotation stops once
-            // file 0003 is open and further events are dropped.
+            // file 0002 is open (eventos-final is the third) and further events are dropped.
             if (indiceArquivo >= configuracao.MaximoArquivosPorSessao - 1)
             {
                 Interlocked.Increment(ref eventosDescartadosLimite);

@@ -96,12 +96,12 @@ public sealed class SessoesDiagnosticoTests : IDisposable
             DiretorioBase = pastaBase,
             TamanhoMaximoArquivoBytes = 1024,
             TamanhoMaximoEventoBytes = 512,
-            MaximoArquivosPorSessao = 2,
+            MaximoArquivosPorSessao = 3,
             MaximoSessoesConservadas = 1,
         });
-        sessao.TentarRegistrarBloco(new DiagnosticoBlocoAoVivo { SequenciaBloco = 1, TextoAceito = new string('a', 600) });
+        sessao.TentarRegistrarBloco(new DiagnosticoBlocoAoVivo { SequenciaBloco = 1, TextoAceito = new string('x', 600) });
         for (int bloco = 2; bloco <= 10; bloco++)
-            sessao.TentarRegistrarBloco(new DiagnosticoBlocoAoVivo { SequenciaBloco = bloco, TextoAceito = new string('b', 200) });
+            sessao.TentarRegistrarBloco(new DiagnosticoBlocoAoVivo { SequenciaBloco = bloco, TextoAceito = new string('y', 100) });
         ResultadoSessaoDiagnosticoAoVivo resultado = await sessao.FinalizarAsync();
 
         Assert.False(Directory.Exists(antiga));
@@ -150,7 +150,7 @@ public sealed class SessoesDiagnosticoTests : IDisposable
         await aoVivo.FinalizarAsync();
         byte[] audio = new byte[3200];
 
-        Assert.Equal(ResultadoEnfileiramentoDiagnostico.SessaoFinalizada, sessaoRecusa(musical.TentarRegistrarEvento("decisao-pausas", TimeSpan.Zero)));
+        Assert.Equal(ResultadoEnfileiramentoDiagnostico.SessaoFinalizada, musical.TentarRegistrarEvento("decisao-pausas", TimeSpan.Zero));
         Assert.Equal(ResultadoEnfileiramentoDiagnostico.SessaoFinalizada, RegistrarJanela(musical, 1, TimeSpan.Zero, audio));
         Assert.Equal(ResultadoEnfileiramentoDiagnostico.SessaoFinalizada, musical.TentarRegistrarAudioContinuo(TimeSpan.Zero, audio, Formato));
         Assert.Equal(ResultadoRegistroDiagnosticoAoVivo.SessaoFinalizada, aoVivo.TentarRegistrarBloco(new DiagnosticoBlocoAoVivo { SequenciaBloco = 1 }));
@@ -158,8 +158,6 @@ public sealed class SessoesDiagnosticoTests : IDisposable
         Assert.Equal("sessao_finalizada", JsonDocument.Parse(File.ReadLines(Path.Combine(musical.DiretorioSessao, "eventos.ndjson")).Last())
             .RootElement.GetProperty("tipo").GetString());
         Assert.False(File.Exists(Path.Combine(aoVivo.DiretorioSessao, ".sessao-ativa.lock")));
-
-        static ResultadoEnfileiramentoDiagnostico sessaoRecusa(ResultadoEnfileiramentoDiagnostico resultado) => resultado;
     }
 
     [Theory]
