@@ -72,9 +72,8 @@ namespace RalveLix
                 });
                 var entradaSeparador = condicionador.Processar(audioPcm);
 
-                ResultadoSeparacaoVocal resultado = await Task.Run(
-                    () => separador.Separar(entradaSeparador.Audio, formatoPadrao),
-                    token).ConfigureAwait(false);
+                var pendente = new SeparacaoVocalPendente { formatoPadrao = formatoPadrao, separador = separador, entradaSeparador = entradaSeparador };
+                ResultadoSeparacaoVocal resultado = await Task.Run(pendente.ExecutarSeparacao, token).ConfigureAwait(false);
 
                 // The window is always recorded as one performance measurement before any early
                 // return, so a slow run still counts toward the consecutive-slow tally even if its

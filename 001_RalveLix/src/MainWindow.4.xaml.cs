@@ -414,6 +414,13 @@ private static string ObterMensagemSeguraHolyrics(Exception ex)
         {
             return;
         }
+
+        txtStatusHolyrics.Text = mensagem;
+        DefinirRecursoDinamico(
+            txtStatusHolyrics,
+            TextBlock.ForegroundProperty,
+            conectado is null ? "TextSecondaryBrush" : conectado.Value ? "SuccessBrush" : "WarningBrush");
+        btnReenviarBlocoHolyricsMusica.IsEnabled = permitirReenvio && modoMusicaAtivo && holyricsAtivo;
     }   
 }
 

@@ -84,7 +84,7 @@ public partial class MainWindow
 
         txtStatusSeparacaoVocal.Text = "Carregando " + ObterNomeModeloSeparacaoVocal(modelo) + "...";
         var threads = Math.Max(1, Environment.ProcessorCount / 2);
-        var pastaSpleeter = Path.Combine(pastaModelos, "sherpa-onnx-spleeter-2stems-fp16");
+        var pastaSpleeter = Path.Combine(pastaModelos, PastaModeloSpleeterFp16);
         try
         {
             separadorVocal = await Task.Run(
@@ -93,7 +93,7 @@ public partial class MainWindow
                         Path.Combine(pastaSpleeter, "vocals.fp16.onnx"),
                         Path.Combine(pastaSpleeter, "accompaniment.fp16.onnx"),
                         threads)
-                    : SeparadorVocalSpleeter.CriarUvrMdxNetVocFt(Path.Combine(pastaModelos, "UVR-MDX-NET-Voc_FT.onnx"), threads),
+                    : SeparadorVocalSpleeter.CriarUvrMdxNetVocFt(Path.Combine(pastaModelos, ArquivoModeloUvrMdxNetVocFt), threads),
                 token);
             txtStatusSeparacaoVocal.Text = ObterNomeModeloSeparacaoVocal(modelo) + " pronto · " + separadorVocal.ProviderEfetivo;
         }
@@ -159,6 +159,8 @@ public partial class MainWindow
             {
                 ResetarModoPausasMusica(preservarProgressoPagina: true);
                 ResetarBufferDiagnosticoPausasMusica("buffer-de-captura-limitado");
+                // The veto queue only accepts its own pause generation, so it restarts with the new one.
+                _ = ReiniciarFilaVetoFalaExtraMusicaAsync(Interlocked.Read(ref geracaoPausasMusica));
             }
             else if (UsarPipelineContinuoMusica)
                 InvalidarAcompanhamentoContinuoMusica();
@@ -181,7 +183,7 @@ public partial class MainWindow
                 geracaoPausas,
                 deteccao.Refinado.CreditoPausa);
         }
-        else if (pipelineSeparacaoVocalAtivo && !separacaoVocalEmFallback)
+        else if (DeveEncaminharParaSeparacaoVocal)
         {
             AdicionarBlocoSeparacaoVocal(audio, formato, geracao, final);
         }
@@ -822,6 +824,9 @@ public partial class MainWindow
         {
             Interlocked.Exchange(ref ressincronizacaoPausasMusicaEmAndamento, 0);
         }
+
+        // Restarted once the resync is over, since the veto queue only starts for a valid generation.
+        _ = ReiniciarFilaVetoFalaExtraMusicaAsync(Interlocked.Read(ref geracaoPausasMusica));
     }
 
     /// <summary>

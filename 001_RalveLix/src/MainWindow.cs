@@ -761,13 +761,44 @@ public partial class MainWindow : Window
         object sender,
         SelectionChangedEventArgs e)
     {
+        // Choosing Whisper enables the source list; other engines leave both controls untouched.
+        SincronizarFonteWhisperMusica(AlteracaoFonteWhisperMusica.FonteHabilitada);
         AtualizarInterfaceModoAcompanhamentoMusica();
         AtualizarInterfaceComparacaoNemotronMusica();
     }
 
     private void ChkSepararVocalMusica_Changed(object sender, RoutedEventArgs e)
     {
+        if (chkSepararVocalMusica.IsChecked != true)
+            SincronizarFonteWhisperMusica(AlteracaoFonteWhisperMusica.SeparacaoDesmarcada);
         AtualizarInterfaceModoAcompanhamentoMusica();
+    }
+
+    /// <summary>
+    /// Applies PoliticaFonteWhisperMusica after the operator changed the engine or the separation
+    /// box. The controls it sets raise their own events, which the guard ignores; the settings load
+    /// runs its own synchronisation before the window is loaded.
+    /// </summary>
+    private void SincronizarFonteWhisperMusica(AlteracaoFonteWhisperMusica alteracao)
+    {
+        if (sincronizandoFonteWhisperMusica || !IsLoaded)
+            return;
+
+        sincronizandoFonteWhisperMusica = true;
+        try
+        {
+            EstadoFonteWhisperMusica estado = PoliticaFonteWhisperMusica.SincronizarInterface(
+                cmbMotorReconhecimentoMusica.SelectedIndex == 2,
+                chkSepararVocalMusica.IsChecked == true,
+                cmbFonteWhisperMusica.SelectedIndex,
+                alteracao);
+            chkSepararVocalMusica.IsChecked = estado.SeparacaoMarcada;
+            cmbFonteWhisperMusica.SelectedIndex = PoliticaFonteWhisperMusica.ObterIndice(estado.Fonte);
+        }
+        finally
+        {
+            sincronizandoFonteWhisperMusica = false;
+        }
     }
 
     private void AtualizarInterfaceModoAcompanhamentoMusica()
@@ -787,6 +818,7 @@ public partial class MainWindow : Window
         {
             chkPromptMusica.IsEnabled =
                 cmbMotorReconhecimentoMusica.SelectedIndex == 2;
+            cmbFonteWhisperMusica.IsEnabled = cmbMotorReconhecimentoMusica.SelectedIndex == 2;
             if (txtConfiancaMinimaMusica != null)
             {
                 txtConfiancaMinimaMusica.IsEnabled =
