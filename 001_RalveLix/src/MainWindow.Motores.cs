@@ -326,14 +326,7 @@ public partial class MainWindow
         Interlocked.Increment(ref geracaoAudioMusica);
         lock (lockFraseMusica)
         {
-            bufferFraseMusica.SetLength(0);
-            bufferFraseMusica.Position = 0;
-            preRollMusica = Array.Empty<byte>();
-            fraseMusicaEmAndamento = false;
-            formatoFraseMusicaAtual = null;
-            blocosSemVocalMusica = 0;
-            blocosComVocalMusica = 0;
-            ultimoBlocoVocalForteMusica = false;
+            LimparDetectorFraseMusica();
         }
 
         if (descartarOrdemInfraConfianca)
@@ -362,19 +355,27 @@ public partial class MainWindow
             formato = formatoFraseMusicaAtual;
             if (fraseMusicaEmAndamento && formato is not null && bufferFraseMusica.Length > 0)
                 frase = bufferFraseMusica.ToArray();
-            bufferFraseMusica.SetLength(0);
-            bufferFraseMusica.Position = 0;
-            preRollMusica = Array.Empty<byte>();
-            fraseMusicaEmAndamento = false;
-            formatoFraseMusicaAtual = null;
-            blocosSemVocalMusica = 0;
-            blocosComVocalMusica = 0;
-            ultimoBlocoVocalForteMusica = false;
+            LimparDetectorFraseMusica();
         }
 
         // Queued under the current audio generation, so the phrases already waiting still count.
         if (frase is not null && formato is not null)
             await EnfileirarFraseMusicaAsync(frase, formato);
+    }
+
+    /// <summary>
+    /// Empties the phrase detector; called under lockFraseMusica.
+    /// </summary>
+    private void LimparDetectorFraseMusica()
+    {
+        bufferFraseMusica.SetLength(0);
+        bufferFraseMusica.Position = 0;
+        preRollMusica = Array.Empty<byte>();
+        fraseMusicaEmAndamento = false;
+        formatoFraseMusicaAtual = null;
+        blocosSemVocalMusica = 0;
+        blocosComVocalMusica = 0;
+        ultimoBlocoVocalForteMusica = false;
     }
 
     private static string ResumirErroMotorMusica(Exception ex)
