@@ -416,6 +416,10 @@ public enum TipoEvidenciaAntecipacaoPaginaMusica
     CancelamentoPorOutraLinha
 }
 
+/// <summary>
+/// Pendente and Aguardando are the names MainWindow reads for the armed trigger (Armada) and the
+/// trigger kept while new audio arrives (Mantida).
+/// </summary>
 public enum EstadoAntecipacaoPaginaMusica
 {
     Ignorada,
@@ -425,6 +429,6 @@ public enum EstadoAntecipacaoPaginaMusica
     Avancou,
     Corrigiu,
     FimDaLetra,
-    Pendente,
-    Aguardando
+    Pendente = Armada,
+    Aguardando = Mantida
 }

@@ -153,6 +153,7 @@ namespace RalveLix
                 CancelarFilaFrasesMusica();
                 await CancelarAcompanhamentoContinuoMusicaAsync();
                 await CancelarFilaVetoFalaExtraMusicaAsync();
+                EncerrarModoPausasMusicaSessao();
                 await ConcluirSeparacaoVocalSessaoAsync();
                 await ConcluirFilaFrasesMusicaAsync();
                 await EncerrarNemotronShadowMusicaAsync(

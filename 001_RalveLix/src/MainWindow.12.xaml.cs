@@ -123,6 +123,7 @@ namespace RalveLix
             CancelarFilaFrasesMusica();
             await CancelarAcompanhamentoContinuoMusicaAsync();
             await CancelarFilaVetoFalaExtraMusicaAsync();
+            EncerrarModoPausasMusicaSessao();
             try
             {
                 await ConcluirSeparacaoVocalSessaoAsync();

@@ -200,6 +200,8 @@ public partial class MainWindow : Window
 
         if (!UsarPipelineContinuoMusica && !DeveEncaminharParaSeparacaoVocal)
             RegistrarJanelaDiagnosticoMusica(audioBruto, audioBruto, audioBruto, formato, false, null, 0, new Dictionary<string, string> { ["separador"] = "desativado", ["janelaWhisper"] = "true" });
+        else if (!UsarPipelineContinuoMusica && !separacaoVocalEmFallback && fonteWhisperMusicaSessao == "MixOriginal")
+            RegistrarEventoJanelaReconhecedorDiagnosticoMusica(audioBruto, formato);
 
         Stopwatch cronometroReconhecimento = Stopwatch.StartNew();
         string textoWhisper = await TranscreverComMotorMusicaAsync(audioBruto, formato);

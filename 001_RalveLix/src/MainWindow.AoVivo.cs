@@ -67,7 +67,7 @@ public partial class MainWindow : Window
 
         if (modoMusicaAtivo)
         {
-            await ProcessarBlocoMusicaAsync(audio, formato, final, token);
+            await ProcessarBlocoMusicaAsync(audio, formato, final, descontinuo, token);
             return;
         }
 
@@ -572,7 +572,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// POSTs one action to the Holyrics API (the URL form of TestarPermissoesHolyricsAsync). True
-    /// when Holyrics answers status "ok"; an HTTP error status throws HttpRequestException.
+    /// when Holyrics answers status "ok", false for any other reply; an HTTP error status throws
+    /// HttpRequestException.
     /// </summary>
     private async Task<bool> ChamarAcaoHolyricsAsync(
         string ip,
@@ -589,9 +590,7 @@ public partial class MainWindow : Window
         using var response = await httpClientHolyrics.PostAsync(url, content, cancellationToken);
         response.EnsureSuccessStatusCode();
 
-        using var documento = JsonDocument.Parse(await response.Content.ReadAsStringAsync(cancellationToken));
-        return documento.RootElement.TryGetProperty("status", out var status) &&
-               string.Equals(status.GetString(), "ok", StringComparison.OrdinalIgnoreCase);
+        return ControleEnvioHolyricsMusica.RespostaConfirmaEntrega(await response.Content.ReadAsStringAsync(cancellationToken));
     }
 
     private async void BtnTestarHolyrics_Click(object sender, RoutedEventArgs e)

@@ -116,7 +116,12 @@ public partial class MainWindow : Window
     private bool MotorReconhecimentoMusicaDisponivel =>
         UsarMotorQwen3Musica ? motorQwen3Musica is not null : whisperProcessorTempoReal is not null;
 
-    private bool DeveEncaminharParaSeparacaoVocal => pipelineSeparacaoVocalAtivo && !separacaoVocalEmFallback;
+    /// <summary>
+    /// After a fallback only the continuous pipeline stops routing to the separator; the Whisper
+    /// phrases keep their windows, which the separation worker passes on as the original mix.
+    /// </summary>
+    private bool DeveEncaminharParaSeparacaoVocal =>
+        pipelineSeparacaoVocalAtivo && !(separacaoVocalEmFallback && UsarPipelineContinuoMusica);
 
     private string NomeMotorReconhecimentoMusica =>
         UsarModoPausasMusica ? "pausas" : UsarMotorQwen3Musica ? "qwen3-asr" : "whisper";

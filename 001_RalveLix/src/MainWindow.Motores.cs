@@ -22,7 +22,6 @@ public partial class MainWindow
     private readonly DetectorAtividadeVocalMusica detectorVocalPausasMusica = new();
     private readonly RefinadorPausasVocalMusica refinadorPausasMusica = new();
     private double duracaoPausaVocalMusicaSessao = DuracaoPausaVocalMusicaPadraoSegundos;
-    private int descontinuidadesProcessadasMusica;
 
     private static string DiretorioBaseDiagnosticosMusica => new ConfiguracaoDiagnosticoMusica().DiretorioBase;
 
@@ -119,7 +118,6 @@ public partial class MainWindow
         condicionadorEntradaWhisper = null;
         avaliadorDesempenhoSeparacaoVocal.Resetar();
         duracaoPausaVocalMusicaSessao = ObterDuracaoPausaVocalMusicaSelecionada();
-        descontinuidadesProcessadasMusica = Volatile.Read(ref descontinuidadesBufferAudioAoVivo);
 
         if (separadorVocal is not null)
             IniciarSeparacaoVocalSessao();
@@ -143,18 +141,16 @@ public partial class MainWindow
     /// the engine later), to the continuous Qwen windows or to the Whisper phrase detector. A final
     /// block also closes the separator's last, shorter window.
     /// </summary>
-    private async Task ProcessarBlocoMusicaAsync(byte[] audio, WaveFormat formato, bool final, CancellationToken token)
+    private async Task ProcessarBlocoMusicaAsync(byte[] audio, WaveFormat formato, bool final, bool descontinuo, CancellationToken token)
     {
         if (audio.Length == 0 || formato.AverageBytesPerSecond <= 0)
             return;
 
         token.ThrowIfCancellationRequested();
-        var descontinuidades = Volatile.Read(ref descontinuidadesBufferAudioAoVivo);
-        if (descontinuidades != descontinuidadesProcessadasMusica)
+        if (descontinuo)
         {
             // The capture buffer dropped old audio, so this block does not follow the previous
             // one: nothing may join audio across the gap.
-            descontinuidadesProcessadasMusica = descontinuidades;
             if (UsarModoPausasMusica)
             {
                 ResetarModoPausasMusica(preservarProgressoPagina: true);
@@ -207,7 +203,6 @@ public partial class MainWindow
             return false;
 
         using var stream = new MemoryStream(ConverterBufferCapturadoParaWhisper(audio, formato));
-        // The capture path and the separation worker can overlap for one window after a fallback.
         lock (vad)
             return vad.DetectSpeech(stream).Count > 0;
     }
@@ -564,9 +559,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Turns the rest of the session to the original mix. Windows still queued are dropped and
-    /// the continuous follower restarts its windows from the current mix, since the audio in
-    /// between is lost.
+    /// Turns the rest of the session to the original mix. In the continuous pipeline the windows
+    /// still queued are dropped and the follower restarts its windows from the current mix, since
+    /// the audio in between is lost; the Whisper phrases keep their windows.
     /// </summary>
     private void AtivarFallbackSeparacaoVocal(string motivo)
     {
@@ -577,15 +572,17 @@ public partial class MainWindow
         try
         {
             separacaoVocalEmFallback = true;
-            lock (lockSeparacaoVocal)
-            {
-                bufferSeparacaoVocal.SetLength(0);
-                while (filaSeparacaoVocal?.Reader.TryRead(out _) == true)
-                    janelasSeparacaoDescartadas++;
-            }
-
             if (UsarPipelineContinuoMusica)
+            {
+                lock (lockSeparacaoVocal)
+                {
+                    bufferSeparacaoVocal.SetLength(0);
+                    while (filaSeparacaoVocal?.Reader.TryRead(out _) == true)
+                        janelasSeparacaoDescartadas++;
+                }
+
                 InvalidarAcompanhamentoContinuoMusica();
+            }
             _ = MostrarStatusSeparacaoVocalAsync("Mix original · " + motivo);
         }
         finally
@@ -978,7 +975,9 @@ public partial class MainWindow
         if (sessao is null || !sessao.EstaAtiva)
             return;
 
-        sessao.TentarRegistrarAudioContinuo(sessao.TempoDecorrido, audio, deslocamento, quantidade, formato);
+        // The callback fires when the block ends, so the block started its own length earlier.
+        var inicio = sessao.TempoDecorrido - TimeSpan.FromSeconds(quantidade / (double)formato.AverageBytesPerSecond);
+        sessao.TentarRegistrarAudioContinuo(inicio < TimeSpan.Zero ? TimeSpan.Zero : inicio, audio, deslocamento, quantidade, formato);
     }
 
     /// <summary>

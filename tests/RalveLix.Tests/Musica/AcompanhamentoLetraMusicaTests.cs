@@ -140,6 +140,7 @@ public class AcompanhamentoLetraMusicaTests
             id, TimeSpan.FromSeconds(segundos), linhaConfirmada, TipoEvidenciaAntecipacaoPaginaMusica.Confirmada, linhaConfirmada));
 
         Assert.Equal(EstadoAntecipacaoPaginaMusica.Armada, armada.Estado);
+        Assert.Equal(EstadoAntecipacaoPaginaMusica.Pendente, armada.Estado); // what the countdown reads
         Assert.Equal(EstadoAntecipacaoPaginaMusica.Ignorada, resultado.Estado);
         Assert.Equal(0, resultado.InicioPagina);
     }
