@@ -530,16 +530,22 @@ public partial class MainWindow : Window
     private async Task OcultarLegendaHolyricsAposPausaAsync(long marca)
     {
         await Task.Delay(TempoOcultarLegendaMs);
-        if (marca != Interlocked.Read(ref marcaLegendaHolyrics))
-            return;
-
+        // Checked and hidden under the live sends' lock, so no newer caption lands in between.
+        await travaEnvioHolyricsAoVivo.WaitAsync();
         try
         {
+            if (marca != Interlocked.Read(ref marcaLegendaHolyrics))
+                return;
+
             await OcultarLegendaHolyricsAsync();
         }
         catch (Exception ex)
         {
             RegistrarErroDiagnosticoAoVivo("holyrics-ocultar", ex);
+        }
+        finally
+        {
+            travaEnvioHolyricsAoVivo.Release();
         }
     }
 
@@ -595,13 +601,13 @@ public partial class MainWindow : Window
 
     private async void BtnTestarHolyrics_Click(object sender, RoutedEventArgs e)
     {
-        txtStatusHolyrics.Text = "Testando conexão e permissões do Holyrics...";
+        txtStatus.Text = txtStatusHolyrics.Text = "Testando conexão e permissões do Holyrics...";
         var resultado = await TestarPermissoesHolyricsAsync(
             txtHolyricsIp.Text.Trim(),
             txtHolyricsPorta.Text.Trim(),
             txtHolyricsToken.Password.Trim(),
             chkUsarQuickPresentation.IsChecked == true);
-        txtStatusHolyrics.Text = resultado.Sucesso
+        txtStatus.Text = txtStatusHolyrics.Text = resultado.Sucesso
             ? "✓ Holyrics conectado; o token tem as permissões necessárias"
             : "✗ " + resultado.Mensagem;
     }
@@ -618,28 +624,28 @@ public partial class MainWindow : Window
         bool usarQuickPresentation = chkUsarQuickPresentation.IsChecked == true;
         if (string.IsNullOrWhiteSpace(ip) || string.IsNullOrWhiteSpace(porta) || string.IsNullOrWhiteSpace(token))
         {
-            txtStatusHolyrics.Text = "✗ informe IP, porta e token nas configurações";
+            txtStatus.Text = txtStatusHolyrics.Text = "✗ informe IP, porta e token nas configurações";
             return;
         }
 
-        txtStatusHolyrics.Text = "Enviando legenda de teste...";
+        txtStatus.Text = txtStatusHolyrics.Text = "Enviando legenda de teste...";
         try
         {
             (string acao, object dados) = CriarPedidoLegendaHolyrics("Legenda de teste", usarQuickPresentation);
             if (!await ChamarAcaoHolyricsAsync(ip, porta, token, acao, dados))
             {
-                txtStatusHolyrics.Text = "✗ O Holyrics não confirmou a legenda de teste";
+                txtStatus.Text = txtStatusHolyrics.Text = "✗ O Holyrics não confirmou a legenda de teste";
                 return;
             }
 
-            txtStatusHolyrics.Text = "✓ Legenda de teste exibida no Holyrics";
+            txtStatus.Text = txtStatusHolyrics.Text = "✓ Legenda de teste exibida no Holyrics";
             await Task.Delay(TempoOcultarLegendaMs);
             (acao, dados) = CriarPedidoOcultarHolyrics(usarQuickPresentation);
             await ChamarAcaoHolyricsAsync(ip, porta, token, acao, dados);
         }
         catch (Exception ex)
         {
-            txtStatusHolyrics.Text = "✗ " + ObterMensagemSeguraHolyrics(ex);
+            txtStatus.Text = txtStatusHolyrics.Text = "✗ " + ObterMensagemSeguraHolyrics(ex);
         }
     }
 

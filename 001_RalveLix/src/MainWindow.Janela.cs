@@ -220,7 +220,12 @@ public partial class MainWindow : Window
             "M2M100 418M",
             "Tradução local das legendas ao vivo.",
             GerenciadorModeloM2M100.ArtefatosOficiais.Sum(artefato => artefato.TamanhoEsperado),
-            new AlvoArmazenamentoModelo(GerenciadorModeloM2M100.NomePastaModelo, TipoAlvoArmazenamentoModelo.Pasta));
+            // One target per downloaded file, so a download cut halfway shows as incomplete.
+            GerenciadorModeloM2M100.ArtefatosOficiais
+                .Select(artefato => new AlvoArmazenamentoModelo(
+                    Path.Combine(GerenciadorModeloM2M100.NomePastaModelo, artefato.NomeArquivo),
+                    TipoAlvoArmazenamentoModelo.Arquivo))
+                .ToArray());
         yield return new DefinicaoModeloArmazenado(
             "separacao-uvr-mdx-net-voc-ft",
             "Separação vocal UVR-MDX-NET Voc FT",

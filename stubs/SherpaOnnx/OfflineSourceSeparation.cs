@@ -56,8 +56,6 @@ public sealed class SourceSeparationOutput : IDisposable
 
     public float[][] GetStemSamples(int index)
     {
-        ArgumentOutOfRangeException.ThrowIfNegative(index);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(index, NumStems);
         return channels.Select(canal => canal.ToArray()).ToArray();
     }
 
