@@ -221,12 +221,14 @@ public static class LeitorReplayDiagnosticoMusica
                 // A start time that is negative or not finite is recorded as null rather than
                 // rejecting the event.
                 var inicioMs = ObterDouble(item, "inicioMs");
+                // The recorder writes a window line's order and time as janelaOrdem and registradaUtc.
+                var janela = string.Equals(tipo, "janela_audio", StringComparison.Ordinal);
                 eventos.Add(new EventoReplayDiagnosticoMusica(
                     numeroLinha,
                     ObterInt32(item, "schemaVersion") ?? 1,
                     tipo,
-                    ObterInt64(item, "eventoOrdem"),
-                    ObterData(item, "instanteUtc"),
+                    ObterInt64(item, janela ? "janelaOrdem" : "eventoOrdem"),
+                    ObterData(item, janela ? "registradaUtc" : "instanteUtc"),
                     inicioMs is { } valor && double.IsFinite(valor) && valor >= 0
                         ? TimeSpan.FromMilliseconds(valor)
                         : null,

@@ -29,6 +29,7 @@ public sealed class SessoesDiagnosticoTests : IDisposable
         Assert.Equal(["Santo, santo, santo", "Deus onipotente"], recebidos.Select(r => r.TextoBruto));
         Assert.Equal([0, 1], recebidos.Select(r => r.IndiceSlide ?? -1));
         Assert.True(recebidos[0].Ordem < recebidos[1].Ordem);
+        Assert.Contains(pacote.Eventos, e => e is { Tipo: "janela_audio", InstanteUtc: not null } && e.Ordem < recebidos[0].Ordem);
         Assert.Equal(letras.CriadoUtc, pacote.SnapshotLetras.CriadoUtc);
         Assert.Equal(3200, Assert.Single(pacote.BlocosAudioContinuo).QuantidadeBytes);
     }

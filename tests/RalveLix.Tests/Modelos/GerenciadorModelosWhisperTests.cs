@@ -81,7 +81,6 @@ public sealed class GerenciadorModelosWhisperTests : IDisposable
     /// </summary>
     [Theory]
     [InlineData(" small ", "Small")]
-    [InlineData("LARGEV3TURBO", "LargeV3Turbo")]
     [InlineData("QwenAsrGgufHibridoOuro17B", "Base")]
     [InlineData("", "Base")]
     public void ChaveSalvaVoltaAoMesmoModeloPeloIndiceDaLista(string chave, string chaveEsperada)

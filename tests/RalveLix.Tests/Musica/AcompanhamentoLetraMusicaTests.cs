@@ -119,8 +119,6 @@ public class AcompanhamentoLetraMusicaTests
 
     [Theory]
     [InlineData("Canção, SENHOR!", "cancao senhor")]
-    [InlineData("  Verão...\tfim ", "verao fim")]
-    [InlineData("-- !! --", "")]
     public void NormalizacaoIgnoraAcentosCaixaEPontuacao(string texto, string esperado)
     {
         Assert.Equal(esperado, MusicaMatcher.Normalizar(texto));

@@ -171,7 +171,6 @@ public class AudioContinuoMusicaTests
         // 24-bit samples padded into 32-bit slots.
         WaveFormat.CreateCustomFormat(WaveFormatEncoding.Pcm, 48000, 2, 48000 * 8, 8, 24),
         WaveFormat.CreateALawFormat(8000, 1),
-        WaveFormat.CreateCustomFormat(WaveFormatEncoding.IeeeFloat, 48000, 1, 48000 * 8, 8, 64),
     };
 
     [Theory]

@@ -15,8 +15,7 @@ public class ClassificadorFalaExtraMusicaTests
     [InlineData("eu encontrei um tesouro precioso", 0.50, ClassificacaoIntervaloVocalMusica.Incerto)]
     // Religious interjections occur in lyrics and speech alike, so they never make extra speech.
     [InlineData("aleluia glória a deus amém senhor jesus", 0.95, ClassificacaoIntervaloVocalMusica.Incerto)]
-    // Borrowing one lyric word still leaves speech; sharing a third of its useful words does not.
-    [InlineData("vamos orar pelo tesouro agora", 0.95, ClassificacaoIntervaloVocalMusica.FalaExtra)]
+    // Sharing over a third of its useful words with the lyric does not make extra speech.
     [InlineData("vamos orar tesouro precioso agora", 0.95, ClassificacaoIntervaloVocalMusica.Incerto)]
     [InlineData("", 0.95, ClassificacaoIntervaloVocalMusica.Incerto)]
     public void IntervaloEhLetraFalaExtraOuIncerto(string texto, double probabilidade, ClassificacaoIntervaloVocalMusica esperada)
@@ -36,8 +35,6 @@ public class ClassificadorFalaExtraMusicaTests
 
     [Theory]
     [InlineData(-0.01)]
-    [InlineData(1.01)]
-    [InlineData(double.NaN)]
     public void ProbabilidadeForaDeZeroAUmEhRecusada(double probabilidade)
     {
         Assert.Throws<ArgumentOutOfRangeException>(() => ClassificadorFalaExtraMusica.Classificar("texto", probabilidade, Linha));

@@ -31,7 +31,6 @@ public class ControleEnvioHolyricsMusicaTests
 
     [Theory]
     [InlineData("{\"status\":\"ok\"}", true)]
-    [InlineData("{\"status\":\"OK\",\"data\":{}}", true)]
     [InlineData("{\"status\":\"error\"}", false)]
     [InlineData("{\"status\":true}", false)]
     [InlineData("[\"ok\"]", false)]

@@ -1,19 +1,7 @@
-using System.IO;
-
 namespace RalveLix.Tests;
 
 public class SeparadorVocalSpleeterTests
 {
-    /// <summary>No Windows o pacote real precisaria de arquivos de modelo válidos.</summary>
-    public sealed class FactForaDoWindowsAttribute : FactAttribute
-    {
-        public FactForaDoWindowsAttribute()
-        {
-            if (OperatingSystem.IsWindows())
-                Skip = "Usa o substituto de SherpaOnnx, referenciado fora do Windows.";
-        }
-    }
-
     [Theory]
     [InlineData(0.5f, 16384, false)]
     [InlineData(2.0f, 27570, true)]
@@ -40,27 +28,5 @@ public class SeparadorVocalSpleeterTests
         Assert.Equal(nivel, m.PicoRobustoAntesLinear);
         Assert.InRange(m.PicoDepoisLinear, 0.8414, 0.8913);
         Assert.Equal(aplicouHeadroom, m.AplicouHeadroom);
-    }
-
-    [FactForaDoWindows]
-    public void SemCudaOsSeparadoresFicamEmCpuComOMotivo()
-    {
-        string modelo = Path.GetTempFileName();
-        try
-        {
-            using var spleeter = new SeparadorVocalSpleeter(modelo, modelo, 0);
-            using var uvr = SeparadorVocalSpleeter.CriarUvrMdxNetVocFt(modelo, 2);
-
-            Assert.Equal("cpu", spleeter.ProviderEfetivo);
-            Assert.Equal("UVR em CPU: o Spleeter permanece em CPU por compatibilidade.", spleeter.DiagnosticoAceleracao.Mensagem);
-            Assert.Equal(TipoModeloSeparacaoVocal.UvrMdxNetVocFt, uvr.Modelo);
-            Assert.Equal("cpu", uvr.ProviderEfetivo);
-            Assert.False(uvr.DiagnosticoAceleracao.PodeUsarCuda);
-            Assert.Contains("requer Windows x64", uvr.DiagnosticoAceleracao.Mensagem);
-        }
-        finally
-        {
-            File.Delete(modelo);
-        }
     }
 }

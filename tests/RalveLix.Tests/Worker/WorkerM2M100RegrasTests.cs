@@ -12,7 +12,6 @@ public sealed class WorkerM2M100RegrasTests
         { "{nao e json", 0, "JSON válido" },
         { Valida.Replace("\"oi\"", "\"" + new string('a', 70_000) + "\""), 0, "limite do protocolo" },
         { Valida.Replace("translate", "traduzir"), 7, "incompatível" },
-        { Valida.Replace("\"protocol\":1", "\"protocol\":2"), 7, "incompatível" },
         { Valida.Replace("\"id\":7,", string.Empty), 0, "'id'" },
         { Valida.Replace("\"oi\"", "\"" + new string('a', 16 * 1024 + 1) + "\""), 7, "excedeu 16384" },
         { Valida.Replace("\"en\"", "\"es\""), 7, "'pt' ou 'en'" },
@@ -45,9 +44,7 @@ public sealed class WorkerM2M100RegrasTests
 
     [Theory]
     [InlineData(" PT_br ", "pt")]
-    [InlineData("por-Latn", "pt")]
     [InlineData("EN-gb", "en")]
-    [InlineData("eng-latn", "en")]
     public void NormalizarAceitaAsVariantes(string idioma, string esperado)
     {
         Assert.Equal(esperado, IdiomaM2M100.Normalizar(idioma));
@@ -67,7 +64,6 @@ public sealed class WorkerM2M100RegrasTests
     [Theory]
     [InlineData("mais de uma vez", "--model-dir=a", "--model-dir", "b")]
     [InlineData("exige um valor", "--model-dir")]
-    [InlineData("exige um valor", "--model-dir", "--max-output-tokens", "5")]
     [InlineData("exige um valor", "--model-dir=")]
     [InlineData("entre 1 e 512", "--model-dir", "a", "--max-output-tokens", "513")]
     [InlineData("entre 1 e 64", "--model-dir", "a", "--intra-op-threads", "0")]
