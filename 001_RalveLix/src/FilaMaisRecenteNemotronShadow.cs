@@ -126,8 +126,10 @@ internal sealed class FilaMaisRecenteNemotronShadow<T> : IDisposable
             concluida = true;
             itens.Clear();
         }
-        // The semaphore is disposed outside the lock and only once, because the descartada flag
-        // makes any later call return early.
+        // The semaphore is released and disposed outside the lock and only once, because the
+        // descartada flag makes any later call return early. The release wakes a reader still
+        // waiting, which then returns null.
+        sinal.Release();
         sinal.Dispose();
     }
 }

@@ -45,5 +45,10 @@ public class FilaMaisRecenteNemotronShadowTests
 
         fila.Dispose();
         Assert.False(fila.TentarEnfileirar("b", out _));
+
+        using var descartada = new FilaMaisRecenteNemotronShadow<string>(4);
+        var emEspera = descartada.LerAsync(CancellationToken.None).AsTask();
+        descartada.Dispose();
+        Assert.Null(await emEspera.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }
