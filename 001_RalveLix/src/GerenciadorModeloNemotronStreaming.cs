@@ -658,7 +658,7 @@ internal static class GerenciadorModeloNemotronStreaming
     private static bool EhFilhoDireto(string caminho, string raizPermitida) =>
         string.Equals(
             Path.GetDirectoryName(Path.GetFullPath(caminho)),
-            Path.GetFullPath(raizPermitida),
+            Path.TrimEndingDirectorySeparator(Path.GetFullPath(raizPermitida)),
             StringComparison.OrdinalIgnoreCase);
 
     private sealed record ArquivoModelo(string CaminhoRelativo, long Tamanho, string Sha256);
