@@ -369,6 +369,15 @@ public partial class MainWindow : Window
         if (!modoMusicaAtivo || !UsarPipelineContinuoMusica)
             return;
 
+        lock (lockAcompanhamentoContinuoMusica)
+        {
+            if (alinhadorIncrementalContinuoMusica == null || mapaLetraAcompanhamentoContinuo.Count == 0)
+            {
+                txtStatus.Text = "Aguarde o acompanhamento contínuo terminar de iniciar.";
+                return;
+            }
+        }
+
         if (Interlocked.CompareExchange(ref ressincronizacaoAcompanhamentoContinuoEmAndamento, 1, 0) != 0)
             return;
 
@@ -376,6 +385,7 @@ public partial class MainWindow : Window
         btnProximoTrechoMusica.IsEnabled = false;
         string texto = string.Empty;
         ChaveBlocoLetraMusica? bloco = null;
+        var aplicou = false;
         try
         {
             ResetarDetectorFraseMusica(descartarOrdemInfraConfianca: true);
@@ -392,6 +402,7 @@ public partial class MainWindow : Window
 
                 // Assumes indiceMusicaAtual is a valid index whenever the song list is not empty.
                 var musica = musicasCulto[indiceMusicaAtual];
+                var indiceMusicaOriginal = indiceMusicaAtual;
                 var inicio = indiceInicioTelaMusica >= 0 ? indiceInicioTelaMusica : indiceSlideMusicaAtual;
                 var novoInicio = inicio + deslocamento;
 
@@ -429,10 +440,13 @@ public partial class MainWindow : Window
                     }
                 }
 
-                // An empty neighbouring song leaves the index already moved but the screen
+                // An empty neighbouring song restores the previous index and leaves the screen
                 // untouched; the block clamp below needs at least one slide.
                 if (musica.Slides.Count == 0)
+                {
+                    indiceMusicaAtual = indiceMusicaOriginal;
                     return;
+                }
 
                 novoInicio = Math.Clamp(novoInicio, 0, musica.Slides.Count - 1);
                 novoInicio = ObterInicioBlocoLetraMusica(musica, novoInicio);
@@ -451,7 +465,11 @@ public partial class MainWindow : Window
                 AtualizarLinhaEntendidaListaLetraMusica(musica, novoInicio);
 
                 AtualizarListaLetraMusica();
+                aplicou = true;
             });
+
+            if (!aplicou)
+                return;
 
             // The second discard drops audio captured while the UI update was awaited, so it
             // cannot move the cursor away from the correction.
