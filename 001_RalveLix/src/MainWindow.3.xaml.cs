@@ -397,10 +397,10 @@ public partial class MainWindow : Window
 
             await Dispatcher.InvokeAsync(() =>
             {
-                if (!modoMusicaAtivo || musicasCulto.Count == 0)
+                // A removed current song leaves no valid index, and the screen stays as it is.
+                if (!modoMusicaAtivo || indiceMusicaAtual < 0 || indiceMusicaAtual >= musicasCulto.Count)
                     return;
 
-                // Assumes indiceMusicaAtual is a valid index whenever the song list is not empty.
                 var musica = musicasCulto[indiceMusicaAtual];
                 var indiceMusicaOriginal = indiceMusicaAtual;
                 var inicio = indiceInicioTelaMusica >= 0 ? indiceInicioTelaMusica : indiceSlideMusicaAtual;

@@ -416,7 +416,21 @@ public partial class MainWindow : Window
         if (lstMusicas.SelectedItem is not MusicaItem musicaSelecionada)
             return;
 
+        int indiceRemovido = musicasCulto.IndexOf(musicaSelecionada);
         musicasCulto.Remove(musicaSelecionada);
+
+        if (indiceRemovido < indiceMusicaAtual)
+        {
+            indiceMusicaAtual--;
+        }
+        else if (indiceRemovido == indiceMusicaAtual)
+        {
+            indiceMusicaAtual = -1;
+            indiceSlideMusicaAtual = 0;
+            indiceInicioTelaMusica = -1;
+            AtualizarTrechoPrevistoMusica();
+        }
+
         AtualizarOrdemMusicas();
     }
 
@@ -429,6 +443,12 @@ public partial class MainWindow : Window
             return;
 
         musicasCulto.Move(index, index - 1);
+
+        if (indiceMusicaAtual == index)
+            indiceMusicaAtual = index - 1;
+        else if (indiceMusicaAtual == index - 1)
+            indiceMusicaAtual = index;
+
         SelecionarMusicaNaListaProgramaticamente(index - 1);
         AtualizarOrdemMusicas();
     }
@@ -442,6 +462,12 @@ public partial class MainWindow : Window
             return;
 
         musicasCulto.Move(index, index + 1);
+
+        if (indiceMusicaAtual == index)
+            indiceMusicaAtual = index + 1;
+        else if (indiceMusicaAtual == index + 1)
+            indiceMusicaAtual = index;
+
         SelecionarMusicaNaListaProgramaticamente(index + 1);
         AtualizarOrdemMusicas();
     }
