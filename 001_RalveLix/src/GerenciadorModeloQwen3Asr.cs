@@ -661,7 +661,7 @@ internal static class GerenciadorModeloQwen3Asr
     private static bool EhFilhoDireto(string caminho, string raizPermitida)
     {
         var caminhoCompleto = Path.GetFullPath(caminho);
-        var raizCompleta = Path.GetFullPath(raizPermitida);
+        var raizCompleta = Path.TrimEndingDirectorySeparator(Path.GetFullPath(raizPermitida));
         return string.Equals(
             Path.GetDirectoryName(caminhoCompleto),
             raizCompleta,
