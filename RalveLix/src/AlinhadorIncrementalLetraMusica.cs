@@ -882,16 +882,16 @@ namespace RalveLix
             }
 
             identificadorProximaMusica = identificadoresMusica[inicioBloco];
-            var localFimMusica = inicioBloco;
-            while (localFimMusica + 1 < linhas.Length &&
-                   identificadoresMusica[localFimMusica + 1] == identificadorProximaMusica)
+            var fimProximaMusica = inicioBloco;
+            while (fimProximaMusica + 1 < linhas.Length &&
+                   identificadoresMusica[fimProximaMusica + 1] == identificadorProximaMusica)
             {
-                localFimMusica++;
+                fimProximaMusica++;
             }
 
             // For example, a next song at lines 40..47 with a block of 4 gives fimBloco = min(47,
             // 43) = 43.
-            fimBloco = Math.Min(localFimMusica, inicioBloco + quantidadeLinhasPrimeiroBlocoMusica - 1);
+            fimBloco = Math.Min(fimProximaMusica, inicioBloco + quantidadeLinhasPrimeiroBlocoMusica - 1);
             return true;
         }
 
@@ -1039,9 +1039,9 @@ namespace RalveLix
             // The probe covers at least four lines even when the configured first block is
             // shorter.
             var limiteSondagem = Math.Max(4, quantidadeLinhasPrimeiroBlocoMusica);
-            for (var inicioMusica = 0; inicioMusica < linhas.Length; inicioMusica++)
+            for (var inicioSondagem = 0; inicioSondagem < linhas.Length; inicioSondagem++)
             {
-                var identificador = identificadoresMusica[inicioMusica];
+                var identificador = identificadoresMusica[inicioSondagem];
                 // Once a song id is compatible, no later start inside it is probed again. This
                 // only saves work; it does not change the result.
                 if (musicasCompativeis.Contains(identificador))
@@ -1049,17 +1049,17 @@ namespace RalveLix
                     continue;
                 }
 
-                var tokensPrimeiroBloco = new List<string>();
-                for (var indice = inicioMusica;
+                var tokensSondagem = new List<string>();
+                for (var indice = inicioSondagem;
                      indice < linhas.Length &&
-                     indice < inicioMusica + limiteSondagem &&
+                     indice < inicioSondagem + limiteSondagem &&
                      identificadoresMusica[indice] == identificador;
                      indice++)
                 {
-                    tokensPrimeiroBloco.AddRange(linhas[indice].Tokens);
+                    tokensSondagem.AddRange(linhas[indice].Tokens);
                     var ancoraReconhecida = exigirContiguidade
-                        ? ContemSequenciaContigua(tokensPrimeiroBloco, ancora)
-                        : ContemParEmOrdem(tokensPrimeiroBloco, ancora);
+                        ? ContemSequenciaContigua(tokensSondagem, ancora)
+                        : ContemParEmOrdem(tokensSondagem, ancora);
                     if (ancoraReconhecida)
                     {
                         musicasCompativeis.Add(identificador);
@@ -1301,14 +1301,14 @@ namespace RalveLix
                                  candidato.ScoreLinhaAlvo >= Math.Max(
                                      opcoes.LimiarAceitacao,
                                      PesoMinimoParExatoPelaProximidade);
-                var fraseExclusiva = candidato.PesoTotalLinha > 0
+                var proporcaoPesoCorrespondente = candidato.PesoTotalLinha > 0
                     ? candidato.PesoCorrespondente / candidato.PesoTotalLinha
                     : 0d;
                 var fraseGrandeEExclusiva = candidato.TotalTokens >= 4 &&
                                              candidato.TokensCorrespondentes >= 3 &&
                                              candidato.TokensExatos >= Math.Max(2, candidato.TokensCorrespondentes - 1) &&
                                              candidato.TokensDistintivos >= 2 &&
-                                             fraseExclusiva >= 0.58 &&
+                                             proporcaoPesoCorrespondente >= 0.58 &&
                                              candidato.ScoreLinhaAlvo >= Math.Max(
                                                  opcoes.LimiarAceitacao,
                                                  0.64);
@@ -1320,7 +1320,7 @@ namespace RalveLix
                     candidato.TokensCorrespondentes >= 3 &&
                     candidato.TokensExatos == candidato.TokensCorrespondentes &&
                     candidato.TokensDistintivos >= 2 &&
-                    fraseExclusiva >= 0.45 &&
+                    proporcaoPesoCorrespondente >= 0.45 &&
                     candidato.ScoreLinhaAlvo >= Math.Max(
                         opcoes.LimiarAceitacao,
                         0.64);
@@ -2245,8 +2245,8 @@ namespace RalveLix
         }
 
         /// <summary>
-        /// The count returned is evidenciasRecuperacao. It is 2 by default, 3 for repeated or weak
-        /// short lines, and 1 for a small exact stabilised phrase. The local `necessarias` only
+        /// The count returned is evidenciasNecessarias. It is 2 by default, 3 for repeated or weak
+        /// short lines, and 1 for a small exact stabilised phrase. distintivasNecessarias only
         /// sets the minimum number of distinctive tokens.
         /// </summary>
         private (bool Aceita, int Necessarias, string Motivo) AvaliarEvidenciaDeAvanco(
@@ -2258,7 +2258,7 @@ namespace RalveLix
             // A line is short when it has two tokens or fewer, or a total weight under 1.35. For
             // example, three common words of 0.12 each weigh well below that.
             var candidatoCurto = candidato.TotalTokens <= 2 || candidato.PesoTotalLinha < 1.35;
-            var necessarias = distancia == 1 ? 1 : 2;
+            var distintivasNecessarias = distancia == 1 ? 1 : 2;
             var limiar = opcoes.LimiarAceitacao;
             var pesoMinimo = distancia == 1
                 ? PesoMinimoProximaLinha
@@ -2266,13 +2266,13 @@ namespace RalveLix
             var margemMinima = distancia == 1
                 ? MargemMinimaProximaLinha
                 : MargemMinimaSaltoLocal;
-            var evidenciasRecuperacao = 2;
+            var evidenciasNecessarias = 2;
             if (recuperacaoDistante)
             {
                 limiar = opcoes.LimiarAceitacao;
                 pesoMinimo = PesoMinimoRecuperacao;
                 margemMinima = MargemMinimaRecuperacao;
-                necessarias = 3;
+                distintivasNecessarias = 3;
             }
 
             var correspondenciaLiteralForte = !recuperacaoDistante &&
@@ -2325,7 +2325,7 @@ namespace RalveLix
             // Repeated lines need three windows whichever path accepts them.
             if (repeticaoConsumida)
             {
-                evidenciasRecuperacao = Math.Max(evidenciasRecuperacao, 3);
+                evidenciasNecessarias = Math.Max(evidenciasNecessarias, 3);
             }
 
             // Uma linha que se repete na letra, mesmo casada por inteiro, também exige mais janelas.
@@ -2333,7 +2333,7 @@ namespace RalveLix
                                                   EhRecuperacaoLiteralRepetidaForte(candidato);
             if (recuperacaoLiteralRepetidaForte)
             {
-                evidenciasRecuperacao = Math.Max(evidenciasRecuperacao, 3);
+                evidenciasNecessarias = Math.Max(evidenciasNecessarias, 3);
             }
 
             if (candidatoCurto)
@@ -2344,7 +2344,7 @@ namespace RalveLix
                      candidato.TotalTokens == 1 ||
                      distancia > 1))
                 {
-                    evidenciasRecuperacao = Math.Max(evidenciasRecuperacao, 3);
+                    evidenciasNecessarias = Math.Max(evidenciasNecessarias, 3);
                 }
 
                 limiar = Math.Max(limiar, ScoreMinimoLinhaCurta);
@@ -2365,7 +2365,7 @@ namespace RalveLix
                 {
                     return (
                         false,
-                        evidenciasRecuperacao,
+                        evidenciasNecessarias,
                         "linha curta sem duas palavras exatas e distintivas");
                 }
 
@@ -2375,11 +2375,11 @@ namespace RalveLix
                 if (reafirmacaoCurtaExata)
                 {
                     // A palavra curta já está completa no contexto que começa na linha atual.
-                    necessarias = 0;
+                    distintivasNecessarias = 0;
                 }
                 else if (evidenciaCurtaAceita)
                 {
-                    necessarias = Math.Min(necessarias, candidato.TotalTokensDistintivos);
+                    distintivasNecessarias = Math.Min(distintivasNecessarias, candidato.TotalTokensDistintivos);
                 }
             }
 
@@ -2397,7 +2397,7 @@ namespace RalveLix
             {
                 return (
                     false,
-                    evidenciasRecuperacao,
+                    evidenciasNecessarias,
                     $"similaridade da linha-alvo {candidato.ScoreLinhaAlvo * 100:0.0}% " +
                     $"abaixo do limite {limiar * 100:0.0}%");
             }
@@ -2412,11 +2412,11 @@ namespace RalveLix
             {
                 return (
                     false,
-                    evidenciasRecuperacao,
+                    evidenciasNecessarias,
                     "faltam palavras informativas correspondentes");
             }
 
-            if (candidato.TokensDistintivos < necessarias &&
+            if (candidato.TokensDistintivos < distintivasNecessarias &&
                 !correspondenciaLiteralForte &&
                 !correspondenciaLiteralFracaESensivel &&
                 !recuperacaoLiteralRepetidaForte &&
@@ -2426,7 +2426,7 @@ namespace RalveLix
             {
                 return (
                     false,
-                    evidenciasRecuperacao,
+                    evidenciasNecessarias,
                     "termos comuns isolados nao localizam a letra");
             }
 
@@ -2447,7 +2447,7 @@ namespace RalveLix
             {
                 return (
                     false,
-                    evidenciasRecuperacao,
+                    evidenciasNecessarias,
                     "a hipotese e ambigua entre linhas proximas ou refroes");
             }
 
@@ -2455,10 +2455,10 @@ namespace RalveLix
             // window.
             if (frasePequenaExataEEstabilizada)
             {
-                evidenciasRecuperacao = 1;
+                evidenciasNecessarias = 1;
             }
 
-            return (true, evidenciasRecuperacao, string.Empty);
+            return (true, evidenciasNecessarias, string.Empty);
         }
 
         /// <summary>
@@ -2775,11 +2775,11 @@ namespace RalveLix
                 var ouvido = tokensOuvidos[atual - 1];
                 var alvo = trechoComparado.Tokens[atualTrecho - 1];
                 var similaridade = SimilaridadeToken(ouvido, alvo);
-                var aloca = similaridade > 0 ? h[atual - 1, atualTrecho - 1] + trechoComparado.Pesos[atualTrecho - 1] * similaridade : double.NegativeInfinity;
-                if (similaridade > 0 && Math.Abs(h[atual, atualTrecho] - aloca) < 0.000001)
+                var alinha = similaridade > 0 ? h[atual - 1, atualTrecho - 1] + trechoComparado.Pesos[atualTrecho - 1] * similaridade : double.NegativeInfinity;
+                if (similaridade > 0 && Math.Abs(h[atual, atualTrecho] - alinha) < 0.000001)
                 {
                     // The set holds indices of the compared stretch, not of the target line. For a
-                    // multi-line context these indices would not line up with linhaAtual. That is
+                    // multi-line context these indices would not line up with linhaAlvo. That is
                     // why every line-level field is taken from evidenciaDaLinhaAlvo whenever it is
                     // given.
                     correspondentes.Add(atualTrecho - 1);

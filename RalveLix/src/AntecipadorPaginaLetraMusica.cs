@@ -252,13 +252,13 @@ public sealed class AntecipadorPaginaLetraMusica
                 // When recovery lands the page exactly on the confirmed line and that line is the
                 // new last visible one, a cancellation evidence for it still closes the page at
                 // once instead of waiting again.
-                bool fechamentoCancelado =
+                bool fechamentoPorCancelamento =
                     observacao.TipoEvidencia is TipoEvidenciaAntecipacaoPaginaMusica.CancelamentoPorLinhaAnterior or
                         TipoEvidenciaAntecipacaoPaginaMusica.CancelamentoPorOutraLinha &&
                     observacao.IndiceLinhaEvidencia == maiorIndiceConfirmado &&
                     maiorIndiceConfirmado == IndiceUltimaLinhaVisivel &&
                     ExisteProximaPagina();
-                if (fechamentoCancelado)
+                if (fechamentoPorCancelamento)
                 {
                     indiceLinhaGatilho = maiorIndiceConfirmado;
                     return AvancarPagina("ultima linha confirmada durante a recuperacao; proximo bloco antecipado");

@@ -884,9 +884,9 @@ public sealed partial class EstabilizadorLexicalHipotesesMusica
             // The apostrophe is kept only for English. For example, "don't" stays "don't" in en,
             // while "d’água" becomes "dagua" in pt, and "Coração" becomes "coracao" in either
             // language.
-            bool apostrofoBritanico = idioma == "en" && ch == '\'';
+            bool apostrofoIngles = idioma == "en" && ch == '\'';
 
-            if (char.IsLetterOrDigit(ch) || apostrofoBritanico)
+            if (char.IsLetterOrDigit(ch) || apostrofoIngles)
 
             {
 

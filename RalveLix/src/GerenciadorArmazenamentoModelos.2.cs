@@ -851,13 +851,13 @@ internal sealed class GerenciadorArmazenamentoModelos
             foreach (string entrada in Directory.EnumerateFileSystemEntries(pendentes.Pop()))
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (!TentarObterAtributos(entrada, out FileAttributes infoEntrada) ||
-                    infoEntrada.HasFlag(FileAttributes.ReparsePoint))
+                if (!TentarObterAtributos(entrada, out FileAttributes atributosEntrada) ||
+                    atributosEntrada.HasFlag(FileAttributes.ReparsePoint))
                 {
                     continue;
                 }
 
-                if (infoEntrada.HasFlag(FileAttributes.Directory))
+                if (atributosEntrada.HasFlag(FileAttributes.Directory))
                 {
                     pendentes.Push(entrada);
                 }

@@ -522,9 +522,9 @@ internal static class GerenciadorModeloQwen3Asr
         if (relativo.StartsWith(prefixoPasta, StringComparison.OrdinalIgnoreCase))
             relativo = relativo[prefixoPasta.Length..];
 
-        if (ArquivoPorCaminho.TryGetValue(relativo, out var modelo))
+        if (ArquivoPorCaminho.TryGetValue(relativo, out var correspondente))
         {
-            arquivo = modelo;
+            arquivo = correspondente;
             return true;
         }
 
@@ -581,10 +581,10 @@ internal static class GerenciadorModeloQwen3Asr
             }
             if (disco.AvailableFreeSpace >= necessario) return;
 
-            var gbLivres = necessario / 1_073_741_824.0;
+            var gbNecessarios = necessario / 1_073_741_824.0;
             throw new IOException(
                 $"Espaco insuficiente para instalar o " +
-                $"Qwen3-ASR. Sao necessarios pelo menos {gbLivres:F1} GB livres durante a instalacao.");
+                $"Qwen3-ASR. Sao necessarios pelo menos {gbNecessarios:F1} GB livres durante a instalacao.");
         }
         catch (IOException)
         {

@@ -186,7 +186,7 @@ public static class MusicaMatcher
                 .Where(c => string.Equals(c.TextoAlvoNormalizado, melhor.TextoAlvoNormalizado, StringComparison.Ordinal))
                 .Max(c => c.ScoreLexicalLinhaAlvo);
 
-            var repeticaoMaisNova = ranking
+            var repeticaoMaisAntiga = ranking
                 .Where(c => c.EhRepeticao &&
                             string.Equals(c.TextoAlvoNormalizado, melhor.TextoAlvoNormalizado, StringComparison.Ordinal) &&
                             Math.Abs(c.ScoreLexicalLinhaAlvo - melhorScoreLinhaAlvo) <= 0.005)
@@ -194,9 +194,9 @@ public static class MusicaMatcher
                 .ThenBy(c => c.IndiceSlide)
                 .FirstOrDefault();
 
-            if (repeticaoMaisNova != null)
+            if (repeticaoMaisAntiga != null)
             {
-                melhor = repeticaoMaisNova;
+                melhor = repeticaoMaisAntiga;
                 usarScoreLinhaAlvo = true;
             }
         }

@@ -379,24 +379,24 @@ internal static class NormalizadorPortuguesBrasil
 
     private static string FormarGerundio(string infinitivo)
     {
-        var radical = infinitivo.ToLowerInvariant();
+        var infinitivoMinusculo = infinitivo.ToLowerInvariant();
 
         // "pôr" is the one listed verb whose gerund is not the stem plus a suffix.
-        if (string.Equals(radical, "pôr", StringComparison.Ordinal))
+        if (string.Equals(infinitivoMinusculo, "pôr", StringComparison.Ordinal))
         {
             return "pondo";
         }
 
         // Anything not ending in -ar or -er is treated as -ir. "ir" gives an empty stem plus
         // "indo", which is "indo".
-        var sufixo = radical.EndsWith("ar", StringComparison.Ordinal)
+        var sufixo = infinitivoMinusculo.EndsWith("ar", StringComparison.Ordinal)
             ? "ando"
-            : radical.EndsWith("er", StringComparison.Ordinal)
+            : infinitivoMinusculo.EndsWith("er", StringComparison.Ordinal)
                 ? "endo"
                 : "indo";
 
         // The result is lowercase. The caller restores the casing from the original infinitive.
-        return radical[..^2] + sufixo;
+        return infinitivoMinusculo[..^2] + sufixo;
     }
 
     /// <summary>
