@@ -18,7 +18,7 @@ internal static class GerenciadorModeloNemotronStreaming
 
     private const string NomePacote = NomePastaModelo + ".tar.bz2";
     private const string UrlPacote =
-        "https://github.com/k2-fsa/sherpa-onnx/releases/download/asr-models/" + NomePastaModelo + ".tar.bz2";
+        "https://github.com/k2-fsa/sherpa-onnx/releases/download/asr-models/" + NomePacote;
     private const string Sha256Pacote = "C6BF5E0DF765F9D5B43BC9E0536D4B4B3E7D40BDF5ECF13E45F134C51C05AE3A";
 
     private const long MargemEspacoLivre = 256L * 1024 * 1024;

@@ -417,7 +417,7 @@ public sealed class RastreadorPausasMusica
             ultimaFraseConfirmadaFoiDescartadaComoExtra = false;
 
             // O intervalo já sabia, antes mesmo da confirmação terminar, que era extra. Por isso
-            // o avanço armado em C não pode escapar só porque a classificação D da frase antiga
+            // o avanço armado não pode escapar só porque a classificação da frase antiga
             // chegou depois.
             if (avancoArmado)
             {

@@ -509,7 +509,7 @@ namespace RalveLix
                 necessarias = 2;
                 limiar = opcoes.LimiarAceitacao;
             }
-            else if (permitirRecuperacao && distanciaMusica == 0 && distanciaSlide > 2)
+            else if (permitirRecuperacao && distanciaMusica == 0 && distanciaSlide > AvancoMaximoSlides)
             {
                 // Só existe depois de um desvio confirmado. A recuperação pode
                 // procurar mais longe, mas precisa de três observações coerentes
@@ -608,13 +608,13 @@ namespace RalveLix
 
             // This lets a long, exact, well-ordered phrase reaffirm the current position even when
             // its informative weight is below the minimum.
-            bool frasePequenaExataInformativa =
+            bool fraseLongaExataBemOrdenada =
                 correspondencia.QuantidadeTokensOuvidos >= 4 &&
                 correspondencia.ScoreLexical >=
                     Math.Max(opcoes.LimiarAceitacao, 0.92) &&
                 correspondencia.SimilaridadeOrdem >= 0.90;
             if (correspondencia.PesoInformativoCorrespondente < PesoInformativoMinimo &&
-                !frasePequenaExataInformativa)
+                !fraseLongaExataBemOrdenada)
             {
                 return (
                     false,

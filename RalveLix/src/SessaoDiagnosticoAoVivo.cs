@@ -147,10 +147,9 @@ public sealed class SessaoDiagnosticoAoVivo : IAsyncDisposable
             return ResultadoRegistroDiagnosticoAoVivo.DadosInvalidos;
         }
 
-        var limiteSegmentos = configuracao.LimiteSegmentosPorBloco;
         // Segments beyond LimiteSegmentosPorBloco are cut here and their count is kept in
         // SegmentosOmitidos, e.g. 50 segments with a limit of 20 record 30 omitted.
-        var segmentos = bloco.Segmentos.Take(limiteSegmentos)
+        var segmentos = bloco.Segmentos.Take(configuracao.LimiteSegmentosPorBloco)
             .Select(CopiarSegmentoLimitado)
             .ToArray();
         // Producers copy and truncate text but do not clean secrets; that heavier work is left to
@@ -554,7 +553,7 @@ public sealed class SessaoDiagnosticoAoVivo : IAsyncDisposable
 
     private EventoPersistido SanitizarEventoParaPersistencia(EventoPersistido evento)
     {
-        var sanitizado = evento with
+        return evento with
         {
             Tipo = LimparTextoCurto(evento.Tipo, 64) ?? "evento",
             TipoOriginal = LimparTextoCurto(evento.TipoOriginal, 64),
@@ -574,7 +573,6 @@ public sealed class SessaoDiagnosticoAoVivo : IAsyncDisposable
             TipoErro = LimparTextoCurto(evento.TipoErro, 160),
             Erro = LimparErro(evento.Erro)
         };
-        return sanitizado;
     }
 
     private DecisaoSegmentoDiagnosticoAoVivo CopiarSegmentoLimitado(DecisaoSegmentoDiagnosticoAoVivo segmento) =>

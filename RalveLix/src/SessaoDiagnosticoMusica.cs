@@ -272,15 +272,13 @@ public sealed class SessaoDiagnosticoMusica : IAsyncDisposable
         }
 
         // Only formats that FormatoAudioDiagnostico accepts can become a WAV and metrics.
-        if (!FormatoAudioDiagnostico.TentarCriar(formatoMix, out var mixSuportado)
-            || !FormatoAudioDiagnostico.TentarCriar(formatoVocal, out var vocalSuportado))
+        if (!FormatoAudioDiagnostico.TentarCriar(formatoMix, out var mix)
+            || !FormatoAudioDiagnostico.TentarCriar(formatoVocal, out var vocal))
         {
             Interlocked.Increment(ref registrosInvalidos);
             return ResultadoEnfileiramentoDiagnostico.FormatoNaoSuportado;
         }
 
-        var mix = mixSuportado;
-        var vocal = vocalSuportado;
         // Mix and vocal must belong to the same stream and contain the same number of whole
         // frames. This keeps the metrics and files of the two tracks comparable frame by frame.
         if (!mix.MesmoFluxo(vocal)
@@ -918,7 +916,6 @@ public sealed class SessaoDiagnosticoMusica : IAsyncDisposable
             return null;
         }
 
-        var caminhoIndice = Path.Combine(DiretorioSessao, "audio", "mix-original-continuo.ndjson");
         string? erro = null;
         WaveFileWriter? wav = null;
         var blocosDesdeFlush = 0;
@@ -926,10 +923,9 @@ public sealed class SessaoDiagnosticoMusica : IAsyncDisposable
         {
             try
             {
-                await using var indice = CriarStreamWriter(caminhoIndice);
+                await using var indice = CriarStreamWriter(CaminhoIndiceAudioContinuo);
 
-                var fila = canal.Reader;
-                await foreach (var bloco in fila.ReadAllAsync().ConfigureAwait(false))
+                await foreach (var bloco in canal.Reader.ReadAllAsync().ConfigureAwait(false))
                 {
                     try
                     {
