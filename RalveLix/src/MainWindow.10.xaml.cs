@@ -39,45 +39,43 @@ using UserControl = System.Windows.Controls.UserControl;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Orientation = System.Windows.Controls.Orientation;
 
-using ColorOriginal = System.Windows.Media.Color;
-
 namespace RalveLix
 {
     public partial class MainWindow : Window
     {
-        private sealed partial class ea
+        private sealed partial class AplicacaoExibicaoContinuo
         {
             internal void AplicarDecisaoNaInterface()
             {
                 // The tracker lock is held for the whole method, so position, page and Holyrics
                 // scheduling form one step against the tracker. Every return path, including the
                 // Holyrics early return, still releases it through the finally block.
-                Monitor.Enter(bir.lockRastreadorMusica);
+                Monitor.Enter(janelaPrincipal.lockRastreadorMusica);
                 try
                 {
                     // These before-values are captured under the lock so they can be compared with
                     // the after-values once the decision has or has not been applied.
-                    indiceMusicaAntes = bir.indiceMusicaAtual;
-                    inicioBlocoAntes = bir.indiceInicioTelaMusica;
+                    indiceMusicaAntes = janelaPrincipal.indiceMusicaAtual;
+                    inicioBlocoAntes = janelaPrincipal.indiceInicioTelaMusica;
                     // A decision is dropped if any of these holds: its audio generation is no
                     // longer current, music mode or the continuous pipeline is off, capture is
                     // stopping, the window is closing, or a resync is running. In that case
                     // nothing on screen changes, and the after-values equal the current state.
-                    if (janela.GeracaoAudio != Interlocked.Read(ref bir.geracaoAudioMusica) ||
-                                        !bir.modoMusicaAtivo ||
-                                        !bir.UsarPipelineContinuoMusica ||
-                                        bir.paradaCapturaEmAndamento ||
-                                        bir.fechamentoEmAndamento ||
-                                        Volatile.Read(ref bir.ressincronizacaoAcompanhamentoContinuoEmAndamento) != 0)
+                    if (janela.GeracaoAudio != Interlocked.Read(ref janelaPrincipal.geracaoAudioMusica) ||
+                                        !janelaPrincipal.modoMusicaAtivo ||
+                                        !janelaPrincipal.UsarPipelineContinuoMusica ||
+                                        janelaPrincipal.paradaCapturaEmAndamento ||
+                                        janelaPrincipal.fechamentoEmAndamento ||
+                                        Volatile.Read(ref janelaPrincipal.ressincronizacaoAcompanhamentoContinuoEmAndamento) != 0)
                     {
                         interfaceDescartouDecisao = true;
-                        motivoAplicacao = bir.ObterMotivoDescarteInterfaceContinuo(janela.GeracaoAudio);
-                        indiceMusicaDepois = bir.indiceMusicaAtual;
-                        inicioBlocoDepois = bir.indiceInicioTelaMusica;
+                        motivoAplicacao = janelaPrincipal.ObterMotivoDescarteInterfaceContinuo(janela.GeracaoAudio);
+                        indiceMusicaDepois = janelaPrincipal.indiceMusicaAtual;
+                        inicioBlocoDepois = janelaPrincipal.indiceInicioTelaMusica;
                         return;
                     }
 
-                    bir.txtWhisperMusica.Text =
+                    janelaPrincipal.txtWhisperMusica.Text =
                         "Hipótese aceita pelo idioma (ASR):" + "\n" +
                         hipoteseAceitaExibicao +
                         "\n" + "\n" +
@@ -116,7 +114,7 @@ namespace RalveLix
                     // Scores are fractions scaled for display by
                     // MaiorPercentualCorrespondenciaPermitido. With no candidate line, only the
                     // state and reason are shown.
-                    bir.txtCandidatoAlinhamentoMusica.Text =
+                    janelaPrincipal.txtCandidatoAlinhamentoMusica.Text =
                         candidata is null
                             ? prefixoDecisao +
                               " · Nenhuma linha compatível considerada · " +
@@ -140,12 +138,12 @@ namespace RalveLix
 
                     if (!string.IsNullOrWhiteSpace(resumoAncoras))
                     {
-                        bir.txtCandidatoAlinhamentoMusica.Text +=
+                        janelaPrincipal.txtCandidatoAlinhamentoMusica.Text +=
                             "\n" +
                             resumoAncoras;
                     }
 
-                    bir.txtCandidatoAlinhamentoMusica.Text +=
+                    janelaPrincipal.txtCandidatoAlinhamentoMusica.Text +=
                         "\n" + "\n" +
                         "ASR aceito: " +
                         hipoteseAceitaExibicao +
@@ -160,7 +158,7 @@ namespace RalveLix
                         (decisaoPagina.Estado == EstadoAntecipacaoPaginaMusica.Pendente ||
                          decisaoPagina.Estado == EstadoAntecipacaoPaginaMusica.Aguardando))
                     {
-                        bir.txtCandidatoAlinhamentoMusica.Text +=
+                        janelaPrincipal.txtCandidatoAlinhamentoMusica.Text +=
                             "\n" +
                             (avaliacaoCandidataPagina.Elegivel
                                 ? "Proximo bloco localizado com seguranca · "
@@ -169,12 +167,12 @@ namespace RalveLix
                             $"{decisaoPagina.TempoRestante.TotalSeconds:0.00} s";
                     }
 
-                    bir.prgConfiancaMusica.Value =
+                    janelaPrincipal.prgConfiancaMusica.Value =
                         decisao.ScoreLinhaAlvo * MaiorPercentualCorrespondenciaPermitido;
 
-                    bir.txtConfiancaMusica.Text =
+                    janelaPrincipal.txtConfiancaMusica.Text =
                         $"{prefixoDecisao} · linha candidata {decisao.ScoreLinhaAlvo * MaiorPercentualCorrespondenciaPermitido:0.0}% · " +
-                        $"mínimo {bir.LimiarCorrespondenciaMusicaSessao * MaiorPercentualCorrespondenciaPermitido:0.0}% · " +
+                        $"mínimo {janelaPrincipal.LimiarCorrespondenciaMusicaSessao * MaiorPercentualCorrespondenciaPermitido:0.0}% · " +
                         $"contexto {decisao.ScoreContexto * MaiorPercentualCorrespondenciaPermitido:0.0}% · " +
                         $"margem {decisao.Margem * MaiorPercentualCorrespondenciaPermitido:0.0}% · " +
                         estado;
@@ -204,11 +202,11 @@ namespace RalveLix
 
                     long descartados =
                         Interlocked.Read(
-                            ref bir.janelasDescartadasAcompanhamentoContinuo);
+                            ref janelaPrincipal.janelasDescartadasAcompanhamentoContinuo);
 
                     // Discarded windows take precedence over queue wait. The queue wait is shown
                     // only once it exceeds one second.
-                    bir.txtStatusMotorMusica.Text =
+                    janelaPrincipal.txtStatusMotorMusica.Text =
                         (qwenIgnoradoPorQuaseSilencio
 
                             ? $"Qwen contínuo · entrada {nivelEntrada} dBFS · janela quase silenciosa ignorada"
@@ -225,7 +223,7 @@ namespace RalveLix
 
                     // Status priority is near-silence, then language rejection, then an empty
                     // hypothesis, then normal tracking.
-                    bir.txtStatus.Text =
+                    janelaPrincipal.txtStatus.Text =
                         qwenIgnoradoPorQuaseSilencio
                             ? "♫ Ouvindo continuamente · janela quase silenciosa"
                             : filtroIdioma.FoiBloqueado
@@ -246,28 +244,28 @@ namespace RalveLix
                         atualizouPosicao = true;
 
                         bool musicaMudou =
-                            posicao.IndiceMusica != bir.indiceMusicaAtual;
+                            posicao.IndiceMusica != janelaPrincipal.indiceMusicaAtual;
 
                         // Resetting the screen start to -1 when the song changes keeps the
                         // backward-move guard below from comparing against a block of the previous
                         // song.
                         if (musicaMudou)
                         {
-                            bir.indiceInicioTelaMusica = -1;
+                            janelaPrincipal.indiceInicioTelaMusica = -1;
                         }
 
-                        bir.indiceMusicaAtual = posicao.IndiceMusica;
-                        bir.indiceSlideMusicaAtual = posicao.IndiceSlide;
+                        janelaPrincipal.indiceMusicaAtual = posicao.IndiceMusica;
+                        janelaPrincipal.indiceSlideMusicaAtual = posicao.IndiceSlide;
 
-                        bir.SelecionarMusicaNaListaProgramaticamente(
-                            bir.indiceMusicaAtual);
+                        janelaPrincipal.SelecionarMusicaNaListaProgramaticamente(
+                            janelaPrincipal.indiceMusicaAtual);
 
-                        bir.txtMusicaAtual.Text = posicao.Musica.Titulo;
-                        bir.txtTrechoAtual.Text =
+                        janelaPrincipal.txtMusicaAtual.Text = posicao.Musica.Titulo;
+                        janelaPrincipal.txtTrechoAtual.Text =
                             $"{posicao.IndiceSlide + 1} de " +
                             posicao.Musica.Slides.Count;
 
-                        bir.AtualizarLinhaEntendidaListaLetraMusica(
+                        janelaPrincipal.AtualizarLinhaEntendidaListaLetraMusica(
                             posicao.Musica,
                             posicao.IndiceSlide,
                             false);
@@ -278,38 +276,38 @@ namespace RalveLix
                         bool cursorVoltouSemConfirmacao =
                             !decisao.RelocalizouParaTras &&
                             !musicaMudou &&
-                            bir.indiceInicioTelaMusica >= 0 &&
-                            posicao.IndiceSlide < bir.indiceInicioTelaMusica;
+                            janelaPrincipal.indiceInicioTelaMusica >= 0 &&
+                            posicao.IndiceSlide < janelaPrincipal.indiceInicioTelaMusica;
 
                         // A página só muda quando a linha atual não está na tela exibida
                         // e não se trata de um recuo sem relocalização confirmada.
                         if (!cursorVoltouSemConfirmacao &&
-                            !bir.LinhaMusicaEstaNaTela(posicao.IndiceSlide))
+                            !janelaPrincipal.LinhaMusicaEstaNaTela(posicao.IndiceSlide))
                         {
-                            bir.indiceInicioTelaMusica =
-                                bir.ObterInicioBlocoLetraMusica(
+                            janelaPrincipal.indiceInicioTelaMusica =
+                                janelaPrincipal.ObterInicioBlocoLetraMusica(
                                     posicao.Musica,
                                     posicao.IndiceSlide);
 
                             string textoBloco =
-                                bir.MontarTextoMusicaParaExibicao(
+                                janelaPrincipal.MontarTextoMusicaParaExibicao(
                                     posicao.Musica,
-                                    bir.indiceInicioTelaMusica);
+                                    janelaPrincipal.indiceInicioTelaMusica);
 
                             // An empty block text leaves the page, the display and the Holyrics
                             // request untouched, although the position has already been updated.
                             if (!string.IsNullOrWhiteSpace(textoBloco))
                             {
-                                bir.txtLetraDetectada.Text = textoBloco;
-                                bir.txtTrechoPrevisto.Text = textoBloco;
+                                janelaPrincipal.txtLetraDetectada.Text = textoBloco;
+                                janelaPrincipal.txtTrechoPrevisto.Text = textoBloco;
 
                                 textoParaEnviar =
                                     textoBloco;
 
                                 blocoParaEnviar =
-                                    bir.ObterChaveBlocoLetraMusica(
+                                    janelaPrincipal.ObterChaveBlocoLetraMusica(
                                         posicao.Musica,
-                                        bir.indiceInicioTelaMusica);
+                                        janelaPrincipal.indiceInicioTelaMusica);
 
                                 produziuPedidoHolyrics =
                                     true;
@@ -345,13 +343,13 @@ namespace RalveLix
                     if (decisao.PossuiLinhaConfirmadaAutomaticamente &&
                         decisao.IndiceWatermarkAutomatico >= 0 &&
                         decisao.IndiceWatermarkAutomatico <
-                        bir.mapaLetraAcompanhamentoContinuo.Count)
+                        janelaPrincipal.mapaLetraAcompanhamentoContinuo.Count)
                     {
                         PosicaoLetraAcompanhamentoContinuo watermark =
-                            bir.mapaLetraAcompanhamentoContinuo[
+                            janelaPrincipal.mapaLetraAcompanhamentoContinuo[
                                 decisao.IndiceWatermarkAutomatico];
 
-                        bir.AtualizarUltimaLinhaConfirmadaListaLetraMusica(
+                        janelaPrincipal.AtualizarUltimaLinhaConfirmadaListaLetraMusica(
                             watermark.Musica,
                             watermark.IndiceSlide);
                     }
@@ -366,7 +364,7 @@ namespace RalveLix
                         // IndexOf returns -1 when the page's song is no longer in the service
                         // list, and the page change is then skipped.
                         int indiceMusicaPagina =
-                            bir.musicasCulto.IndexOf(
+                            janelaPrincipal.musicasCulto.IndexOf(
                                 musicaPagina);
 
                         if (indiceMusicaPagina >= 0)
@@ -374,44 +372,44 @@ namespace RalveLix
                             // The requested start is clamped into the song. On a 10-line song,
                             // InicioPagina 12 becomes line 9 before its block start is looked up.
                             int inicio =
-                                bir.ObterInicioBlocoLetraMusica(
+                                janelaPrincipal.ObterInicioBlocoLetraMusica(
                                     musicaPagina,
                                     Math.Clamp(
                                         decisaoPagina.InicioPagina,
                                         0,
                                         musicaPagina.Slides.Count - 1));
 
-                            bir.indiceMusicaAtual =
+                            janelaPrincipal.indiceMusicaAtual =
                                 indiceMusicaPagina;
 
-                            bir.indiceInicioTelaMusica =
+                            janelaPrincipal.indiceInicioTelaMusica =
                                 inicio;
 
-                            bir.SelecionarMusicaNaListaProgramaticamente(
-                                bir.indiceMusicaAtual);
+                            janelaPrincipal.SelecionarMusicaNaListaProgramaticamente(
+                                janelaPrincipal.indiceMusicaAtual);
 
-                            bir.txtMusicaAtual.Text =
+                            janelaPrincipal.txtMusicaAtual.Text =
                                 musicaPagina.Titulo;
 
-                            bir.txtTrechoAtual.Text =
+                            janelaPrincipal.txtTrechoAtual.Text =
                                 $"{inicio + 1} de " +
                                 musicaPagina.Slides.Count;
 
                             string textoBloco =
-                                bir.MontarTextoMusicaParaExibicao(
+                                janelaPrincipal.MontarTextoMusicaParaExibicao(
                                     musicaPagina,
                                     inicio);
 
                             if (!string.IsNullOrWhiteSpace(
                                     textoBloco))
                             {
-                                bir.txtLetraDetectada.Text =
+                                janelaPrincipal.txtLetraDetectada.Text =
                                     textoBloco;
-                                bir.txtTrechoPrevisto.Text =
+                                janelaPrincipal.txtTrechoPrevisto.Text =
                                     textoBloco;
                                 textoParaEnviar = textoBloco;
                                 blocoParaEnviar =
-                                    bir.ObterChaveBlocoLetraMusica(
+                                    janelaPrincipal.ObterChaveBlocoLetraMusica(
                                         musicaPagina,
                                         inicio);
                                 produziuPedidoHolyrics = true;
@@ -420,7 +418,7 @@ namespace RalveLix
                                     avaliacaoCandidataPagina.Elegivel
                                         ? "candidata pendente segura antecipou o proximo bloco"
                                         : decisaoPagina.Motivo;
-                                bir.txtStatus.Text =
+                                janelaPrincipal.txtStatus.Text =
                                     "♫ Proximo bloco antecipado · " +
                                     decisaoPagina.Motivo;
 
@@ -431,27 +429,27 @@ namespace RalveLix
 
                     if (atualizarTela)
                     {
-                        bir.AtualizarListaLetraMusica();
+                        janelaPrincipal.AtualizarListaLetraMusica();
                     }
 
                     // The after-values are recorded before the Holyrics check so that the early
                     // return below still reports them.
-                    indiceMusicaDepois = bir.indiceMusicaAtual;
-                    inicioBlocoDepois = bir.indiceInicioTelaMusica;
+                    indiceMusicaDepois = janelaPrincipal.indiceMusicaAtual;
+                    inicioBlocoDepois = janelaPrincipal.indiceInicioTelaMusica;
 
                     if (produziuPedidoHolyrics)
                     {
                         // When Holyrics is off, the page still changes on screen, but only a
                         // suppression reason is recorded and chamouAgendamentoHolyrics stays
                         // false.
-                        if (!bir.holyricsAtivo)
+                        if (!janelaPrincipal.holyricsAtivo)
                         {
                             motivoSupressaoHolyrics =
                                 "envio ao Holyrics desativado nesta sessao";
                             return;
                         }
                         chamouAgendamentoHolyrics = true;
-                        bir.AgendarEnvioHolyricsMusica(
+                        janelaPrincipal.AgendarEnvioHolyricsMusica(
                             textoParaEnviar,
                             0,
                             blocoParaEnviar,
@@ -463,7 +461,7 @@ namespace RalveLix
                 finally
                 {
                     Monitor.Exit(
-                        bir.lockRastreadorMusica);
+                        janelaPrincipal.lockRastreadorMusica);
                 }
             }
         }

@@ -582,11 +582,11 @@ public partial class MainWindow : Window
             }
         }
 
-        // The UI step runs in ea.AplicarDecisaoNaInterface (MainWindow.10) against this window's
+        // The UI step runs in AplicacaoExibicaoContinuo.AplicarDecisaoNaInterface (MainWindow.10) against this window's
         // state; its after-values are read back below.
-        var aplicacao = new ea
+        var aplicacao = new AplicacaoExibicaoContinuo
         {
-            bir = this,
+            janelaPrincipal = this,
             janela = janela,
             texto = texto,
             filtroIdioma = filtroIdioma,

@@ -6,7 +6,6 @@ using System.Threading.Channels;
 using System.Net.Http;
 using System.Text.Json;
 using System.Runtime.CompilerServices;
-using SIO = System.IO;
 using Microsoft.Win32;
 
 namespace RalveLix;

@@ -154,15 +154,13 @@ public partial class MainWindow
             await PrepararNemotronShadowMusicaAsync(tokenInicializacao);
             tokenInicializacao.ThrowIfCancellationRequested();
 
-            // The name says "ready", but the value is only the configured engine choice. It does
-            // not show whether the Qwen3 model loaded.
-            bool qwenMusicaPronto = UsarMotorQwen3Musica;
+            bool usarQwenMusica = UsarMotorQwen3Musica;
             bool modoPausasMusica = modoMusicaAtivo && UsarModoPausasMusica;
             // Live mode always loads Whisper. Music mode loads it only when Qwen3 is not the
             // engine. With pause mode on, it also needs the extra-speech veto, which needs
             // Whisper.
             bool carregarWhisper = !modoMusicaAtivo ||
-                (!qwenMusicaPronto && (!modoPausasMusica || IgnorarFalasExtrasMusicaSessao));
+                (!usarQwenMusica && (!modoPausasMusica || IgnorarFalasExtrasMusicaSessao));
             // Pause mode needs the VAD even without Whisper, because the voice detector alone
             // marks the pauses.
             bool carregarVad = !modoMusicaAtivo || carregarWhisper || modoPausasMusica;
@@ -188,7 +186,7 @@ public partial class MainWindow
 
             if (carregarWhisper)
             {
-                txtStatus.Text = qwenMusicaPronto ?
+                txtStatus.Text = usarQwenMusica ?
                     "Carregando fallback Whisper local..." :
                     "Carregando Whisper...";
             }
@@ -211,7 +209,7 @@ public partial class MainWindow
             float limiarVad = modoPausasMusica
                 ? 0.5f
                 : modoMusicaAtivo
-                    ? (qwenMusicaPronto ? 0.25f :
+                    ? (usarQwenMusica ? 0.25f :
                         0.3f)
                     : 0.5f;
 
@@ -269,7 +267,7 @@ public partial class MainWindow
                     ? "Pausas · detector vocal + veto Whisper"
                     : "Pausas · detector vocal (sem ASR)";
             }
-            else if (qwenMusicaPronto)
+            else if (usarQwenMusica)
             {
                 txtAceleracao.Text = "Qwen3-ASR continuo · CPU (ONNX) · sem VAD";
             }

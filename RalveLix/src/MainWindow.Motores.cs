@@ -1016,12 +1016,12 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Captured state of one continuous decision while ea.AplicarDecisaoNaInterface applies it on
+    /// Captured state of one continuous decision while AplicacaoExibicaoContinuo.AplicarDecisaoNaInterface applies it on
     /// the UI thread; the after-values are read back by MostrarDecisaoAcompanhamentoContinuoMusicaAsync.
     /// </summary>
-    private sealed partial class ea
+    private sealed partial class AplicacaoExibicaoContinuo
     {
-        public MainWindow bir;
+        public MainWindow janelaPrincipal;
         public JanelaPendenteAcompanhamentoContinuo janela;
         public ResultadoAlinhamentoIncrementalMusica decisao;
         public PosicaoLetraAcompanhamentoContinuo? candidata;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Net.Http.Headers;
 using System.Threading.Channels;
 using System.Net.Http;
-using SIO = System.IO;
 using Microsoft.Win32;
 using System.Buffers.Binary;
 using System.Text.Json;
