@@ -1016,8 +1016,9 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Captured state of one continuous decision while AplicacaoExibicaoContinuo.AplicarDecisaoNaInterface applies it on
-    /// the UI thread; the after-values are read back by MostrarDecisaoAcompanhamentoContinuoMusicaAsync.
+    /// Captured state of one continuous decision while
+    /// AplicacaoExibicaoContinuo.AplicarDecisaoNaInterface applies it on the UI thread; the
+    /// after-values are read back by MostrarDecisaoAcompanhamentoContinuoMusicaAsync.
     /// </summary>
     private sealed partial class AplicacaoExibicaoContinuo
     {

@@ -582,8 +582,9 @@ public partial class MainWindow : Window
             }
         }
 
-        // The UI step runs in AplicacaoExibicaoContinuo.AplicarDecisaoNaInterface (MainWindow.10) against this window's
-        // state; its after-values are read back below.
+        // The UI step runs in AplicacaoExibicaoContinuo.AplicarDecisaoNaInterface
+        // (MainWindow.ClassesAninhadas.cs) against this window's state; its after-values are read
+        // back below.
         var aplicacao = new AplicacaoExibicaoContinuo
         {
             janelaPrincipal = this,
