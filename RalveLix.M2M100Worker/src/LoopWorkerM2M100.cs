@@ -50,7 +50,7 @@ internal static class LoopWorkerM2M100
                 var solicitacao = ProtocoloWorkerM2M100.LerSolicitacao(linha);
                 id = solicitacao.Id;
 
-                var inicio = Stopwatch.StartNew();
+                var cronometro = Stopwatch.StartNew();
                 // When source and target match, the model is skipped and the text is echoed back.
                 var traduzido = string.Equals(
                     solicitacao.IdiomaOrigem,
@@ -62,7 +62,7 @@ internal static class LoopWorkerM2M100
                     solicitacao.IdiomaOrigem,
                     solicitacao.IdiomaDestino,
                     cancellationToken);
-                inicio.Stop();
+                cronometro.Stop();
 
                 // A whitespace-only echoed text also fails here and is answered by the generic
                 // branch below.
@@ -76,7 +76,7 @@ internal static class LoopWorkerM2M100
                     ProtocoloWorkerM2M100.CriarResultado(
                         solicitacao.Id,
                         traduzido.Trim(),
-                        inicio.ElapsedMilliseconds));
+                        cronometro.ElapsedMilliseconds));
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {

@@ -21,7 +21,7 @@ internal static class CalculadoraMetricasAudioDiagnostico
     {
         var bytesPorAmostra = formato.BitsPorAmostra / 8;
         // Trailing bytes that do not fill a whole frame are ignored and reported as
-        // BytesDescartados.
+        // BytesIgnoradosNoFim.
         var bytesCompletos = audio.Length - (audio.Length % formato.AlinhamentoBloco);
         long frames = bytesCompletos / formato.AlinhamentoBloco;
         // Counts samples across all channels, so with two channels this is twice the frame count.
@@ -54,7 +54,7 @@ internal static class CalculadoraMetricasAudioDiagnostico
         // Empty input yields zero RMS, mean and clipping rather than dividing by zero.
         var rms = totalAmostras == 0 ? 0 : Math.Sqrt(somaQuadrados / totalAmostras);
         var media = totalAmostras == 0 ? 0 : somaValores / totalAmostras;
-        var proporcaoClipping = totalAmostras == 0 ? 0 : clipping * 100.0 / totalAmostras;
+        var percentualClipping = totalAmostras == 0 ? 0 : clipping * 100.0 / totalAmostras;
 
         return new MetricasAudioDiagnostico(
             Quadros: frames,
@@ -65,7 +65,7 @@ internal static class CalculadoraMetricasAudioDiagnostico
             PicoLinear: maximo,
             PicoDbFs: ParaDbFs(maximo),
             AmostrasClipadas: clipping,
-            PercentualClipado: proporcaoClipping,
+            PercentualClipado: percentualClipping,
             OffsetDc: media,
             AmostrasInvalidas: invalidas,
             BytesIgnoradosNoFim: audio.Length - bytesCompletos);

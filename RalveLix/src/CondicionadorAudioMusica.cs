@@ -132,7 +132,7 @@ public sealed class CondicionadorAudioMusica
         double picoSaida = 0;
         double ganhoDbSoma = 0;
         double ganhoLinearMinimo = 1.0;
-        long amostrasLimitadas = 0;
+        long framesLimitados = 0;
         var amostrasFrame = new double[Formato.Channels];
 
         for (var frame = 0; frame < frames; frame++)
@@ -173,7 +173,7 @@ public sealed class CondicionadorAudioMusica
             // exponential release that never quite reaches 1.
             ganhoAtualLimitador = Math.Clamp(ganhoAtualLimitador, 0.0, 1.0);
             if (ganhoAtualLimitador < 0.999999)
-                amostrasLimitadas++;
+                framesLimitados++;
 
             ganhoLinearMinimo = Math.Min(ganhoLinearMinimo, ganhoAtualLimitador);
             var ganhoLinearSaida = ganhoLinearAutomacao * ganhoAtualLimitador;
@@ -209,7 +209,7 @@ public sealed class CondicionadorAudioMusica
             ganhoMedioDb,
             ganhoAtualDb,
             ParaDb(ganhoLinearMinimo) ?? 0.0,
-            amostrasLimitadas,
+            framesLimitados,
             amostrasEntradaInvalidas,
             silencioso);
     }
@@ -501,7 +501,7 @@ public sealed record MetricasCondicionamentoAudioMusica(
     double GanhoMedioDb,
     double GanhoFinalDb,
     double ReducaoMaximaLimitadorDb,
-    long AmostrasLimitadas,
+    long FramesLimitados,
     long AmostrasEntradaInvalidas,
     bool Silencioso);
 

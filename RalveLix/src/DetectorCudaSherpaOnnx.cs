@@ -150,7 +150,7 @@ internal static class DetectorCudaSherpaOnnx
             Path.Combine(pastaBase, "runtimes", "win-x64", "native")
         };
 
-        bool encontrouBundleCestaParcial = false;
+        bool encontrouBundleCompleto = false;
         foreach (string candidato in candidatos)
         {
             if (!ContemArquivosBundleCuda(candidato))
@@ -158,14 +158,14 @@ internal static class DetectorCudaSherpaOnnx
 
             // Once a complete file set is seen, the result says "does not match" instead of "CPU
             // only", even if a later folder also fails.
-            encontrouBundleCestaParcial = true;
+            encontrouBundleCompleto = true;
             if (BundleCudaOficialCompativel(candidato, out detalheFalha))
                 return candidato;
         }
 
         // If the hash check gave a specific detail, that detail is kept. The generic text covers
         // only a null detail.
-        detalheFalha = encontrouBundleCestaParcial
+        detalheFalha = encontrouBundleCompleto
             ? detalheFalha ?? "o bundle CUDA não corresponde à versão validada do sherpa-onnx"
             : "o runtime sherpa-onnx instalado contém somente o provider CPU";
         return null;

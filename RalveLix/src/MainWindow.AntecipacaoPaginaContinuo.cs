@@ -294,11 +294,11 @@ public partial class MainWindow : Window
         var estavaNaUltimaLinhaVisivel = posicaoConfirmada.IndiceSlide == ultimaLinhaVisivel &&
             decisao.Estado is EstadoAlinhamentoIncrementalMusica.Avancou or
                 EstadoAlinhamentoIncrementalMusica.Recuperou;
-        var linhaUltimaAncestral = posicaoConfirmada.Musica.Slides[ultimaLinhaVisivel];
+        var textoUltimaLinhaVisivel = posicaoConfirmada.Musica.Slides[ultimaLinhaVisivel];
         var ultimaLinhaTemNovidadeLexicalAparadaEntreBlocos = antecipadorPaginaContinuoMusica.EhPalavraFinalDistintivaDaUltimaLinha(
             posicaoConfirmada.IndiceSlide,
             textoEstabilizado,
-            linhaUltimaAncestral,
+            textoUltimaLinhaVisivel,
             [.. posicaoConfirmada.Musica.Slides.Skip(antecipadorPaginaContinuoMusica.InicioPagina)
                 .Take(ultimaLinhaVisivel - antecipadorPaginaContinuoMusica.InicioPagina + 1)]);
         // Precedence: last-line conclusion beats plain confirmation, which beats a pending
@@ -342,11 +342,11 @@ public partial class MainWindow : Window
             // A guarda fica em "imediatamente depois": um erro grosseiro, com varias
             // paginas de distancia, NAO abre uma pagina escondida — continua dependente
             // de confirmacao normal.
-            var ultimaJanelaPossivelPorMusica = Math.Min(
+            var ultimaLinhaPossivelPorMusica = Math.Min(
                 posicaoConfirmada.Musica.Slides.Count - 1,
                 ultimaLinhaVisivel + Math.Max(1, linhasPorPaginaAcompanhamentoContinuo));
             if (candidato.IndiceMusica == posicaoConfirmada.IndiceMusica &&
-                candidato.IndiceSlide <= ultimaJanelaPossivelPorMusica &&
+                candidato.IndiceSlide <= ultimaLinhaPossivelPorMusica &&
                 candidatoPronta)
             {
                 evidencia = TipoEvidenciaAntecipacaoPaginaMusica.Candidata;
@@ -399,13 +399,13 @@ public partial class MainWindow : Window
         var mesmaMusica = candidata.IndiceMusica == confirmada.IndiceMusica;
         var foraDoBlocoAtual = candidata.IndiceSlide < inicioBlocoAtual ||
             candidata.IndiceSlide > ultimaLinhaVisivel;
-        var proximaJanelaEsperada = ultimaLinhaVisivel + 1;
-        var ultimaJanelaPossivelPorMusica = Math.Min(
+        var proximaLinhaEsperada = ultimaLinhaVisivel + 1;
+        var ultimaLinhaPossivelPorMusica = Math.Min(
             confirmada.Musica.Slides.Count - 1,
             ultimaLinhaVisivel + Math.Max(1, linhasPorPaginaAcompanhamentoContinuo));
         var pertenceAoProximoBloco = mesmaMusica &&
-            candidata.IndiceSlide >= proximaJanelaEsperada &&
-            candidata.IndiceSlide <= ultimaJanelaPossivelPorMusica;
+            candidata.IndiceSlide >= proximaLinhaEsperada &&
+            candidata.IndiceSlide <= ultimaLinhaPossivelPorMusica;
         var faltamProgressosConsecutivos = decisao.Estado == EstadoAlinhamentoIncrementalMusica.EvidenciaPendente;
         // The score floor is the session threshold but never below 0.72; the margin over the
         // runner-up must be at least 0.08.

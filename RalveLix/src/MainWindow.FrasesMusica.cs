@@ -277,9 +277,7 @@ public partial class MainWindow : Window
         // The slide index is clamped so a stale index left over from a longer song cannot run past
         // this song's slides.
         int indiceExibicao = Math.Clamp(indiceSlideMusicaAtual, 0, musica.Slides.Count - 1);
-        string texto = MontarTextoMusicaParaExibicao(musica, indiceExibicao);
-
-        txtTrechoPrevisto.Text = texto;
+        txtTrechoPrevisto.Text = MontarTextoMusicaParaExibicao(musica, indiceExibicao);
     }
 
     /// <summary>
@@ -696,7 +694,7 @@ public partial class MainWindow : Window
 
         bool agendouEnvioHolyricsNaAplicacao = false;
 
-        (bool cancelado, bool somenteBarra, int paginaEnvioHolyrics, string textoHolyrics) resultadoAplicacao;
+        (bool cancelado, bool somentePosicao, int paginaEnvioHolyrics, string textoHolyrics) resultadoAplicacao;
 
         resultadoAplicacao = await Dispatcher.InvokeAsync(() =>
         {
@@ -772,7 +770,7 @@ public partial class MainWindow : Window
         if (resultadoAplicacao.cancelado)
             return;
 
-        if (resultadoAplicacao.somenteBarra)
+        if (resultadoAplicacao.somentePosicao)
         {
             RegistrarDecisaoWhisperDiagnosticoMusica(
                 textoWhisper, resultado, decisao, idObservacao, usarRecuperacao,

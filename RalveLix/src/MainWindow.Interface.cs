@@ -461,8 +461,7 @@ public partial class MainWindow : Window
 
         var whisperDisponivel = gerenciadorModelosWhisper.ModeloDisponivel(tipoModeloWhisperSelecionado);
         var vadDisponivel = File.Exists(caminhoModeloVad);
-        var vadIsChecked = chkIgnorarFalasExtrasMusica.IsChecked;
-        var usarVadMusica = vadIsChecked.GetValueOrDefault();
+        var ignorarFalasExtrasMusica = chkIgnorarFalasExtrasMusica.IsChecked.GetValueOrDefault();
         // The music engine's readiness depends on the selected engine index: 0 is pause-based VAD,
         // with Whisper added when extra speech is ignored, 1 is Qwen3-ASR, and 2 is Whisper. A
         // null result means Qwen's check has not run yet, and the interface shows it as
@@ -470,7 +469,7 @@ public partial class MainWindow : Window
         var (modeloMusicaDisponivel, nomeMotorMusica, textoModeloMusica) =
             cmbMotorReconhecimentoMusica.SelectedIndex switch
             {
-                0 when usarVadMusica => (
+                0 when ignorarFalasExtrasMusica => (
                     (bool?)(vadDisponivel && whisperDisponivel),
                     "Pausas (VAD + Whisper)",
                     vadDisponivel && whisperDisponivel
@@ -523,8 +522,7 @@ public partial class MainWindow : Window
             modeloMusicaDisponivel,
             textoModeloMusica);
 
-        var holyricsIsChecked = chkEnviarHolyrics.IsChecked;
-        var holyricsSelecionado = holyricsIsChecked.GetValueOrDefault();
+        var holyricsSelecionado = chkEnviarHolyrics.IsChecked.GetValueOrDefault();
         // With sending turned off, Holyrics counts as configured. When it is on, it needs a
         // non-blank IP, a port that parses as an integer, and a non-blank token.
         var holyricsConfigurado = !holyricsSelecionado ||

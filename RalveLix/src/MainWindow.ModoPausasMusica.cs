@@ -156,7 +156,7 @@ public partial class MainWindow
          return;
 
       // O crédito substitui a duração física da pausa na decisão atômica.
-      var duracaoVoo = TimeSpan.FromSeconds(
+      var duracaoFisica = TimeSpan.FromSeconds(
          audio.Length / (double)formato.AverageBytesPerSecond
       );
       byte[]? audioParaClassificar = null;
@@ -164,7 +164,7 @@ public partial class MainWindow
       long geracaoDecisao = 0;
       long geracaoClassificacao = 0;
       long idIntervalo = 0;
-      long semanticaIntervalo = 0;
+      long idIntervaloAtual = 0;
       int tentativaClassificacao = 0;
       var devePrepararClassificacao = false;
       var idIntervaloReferencia = 0L;
@@ -193,9 +193,9 @@ public partial class MainWindow
          // A pause block may carry a credit larger than its own audio length; the larger value is
          // used so a credited pause can confirm the end in one step. Vocal blocks always use the
          // physical duration.
-         var duracaoDecisao = !haVocal && creditoPausa > duracaoVoo
+         var duracaoDecisao = !haVocal && creditoPausa > duracaoFisica
             ? creditoPausa
-            : duracaoVoo;
+            : duracaoFisica;
          decisao = rastreadorPausasMusica.Processar(haVocal, duracaoDecisao);
 
          var estadoConfirmouInicioVocal =
@@ -314,12 +314,12 @@ public partial class MainWindow
             formatoIntervaloPausasMusica = null;
          }
 
-         semanticaIntervalo = intervaloAtualPausasMusica;
+         idIntervaloAtual = intervaloAtualPausasMusica;
       }
 
       RegistrarDecisaoPausasDiagnosticoMusica(
          decisao,
-         semanticaIntervalo
+         idIntervaloAtual
       );
 
       if (devePrepararClassificacao)

@@ -98,7 +98,7 @@ internal sealed class MotorNemotronStreaming : IDisposable
                 / formato.AverageBytesPerSecond;
 
             // The timing covers only model work; conversion is not included.
-            var proc = System.Diagnostics.Stopwatch.StartNew();
+            var cronometro = System.Diagnostics.Stopwatch.StartNew();
             if (amostras.Length > 0)
             {
                 fluxo.AcceptWaveform(TaxaAmostragemModelo, amostras);
@@ -121,7 +121,7 @@ internal sealed class MotorNemotronStreaming : IDisposable
             // count as a change.
             bool mudou = !string.Equals(texto, ultimoTexto, StringComparison.Ordinal);
             ultimoTexto = texto;
-            proc.Stop();
+            cronometro.Stop();
 
             return new ResultadoHipoteseNemotronStreaming(
                 ++sequencia,
@@ -130,7 +130,7 @@ internal sealed class MotorNemotronStreaming : IDisposable
                 resultado.Timestamps ?? [],
                 mudou,
                 decodificacoes,
-                proc.Elapsed,
+                cronometro.Elapsed,
                 duracaoAdicionada,
                 amostrasAceitas / (double)TaxaAmostragemModelo);
         }

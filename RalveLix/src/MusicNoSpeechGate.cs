@@ -136,7 +136,7 @@ namespace RalveLix
             int amostrasPorQuadro = Math.Max(
                 formato.Channels,
                 (int)Math.Round(formato.SampleRate * DuracaoQuadroSegundos) * formato.Channels);
-            double somaQuadrosAtuais = 0;
+            double somaQuadradosQuadroAtual = 0;
             int amostrasQuadroAtual = 0;
             int totalQuadros = 0;
             int quadrosAtivos = 0;
@@ -146,13 +146,13 @@ namespace RalveLix
                 double amostra = LerAmostra(audio.Slice(indice, bytesPorAmostra), codificacao, bytesPorAmostra);
                 somaQuadrados += amostra * amostra;
                 picoAmostrado = Math.Max(picoAmostrado, Math.Abs(amostra));
-                somaQuadrosAtuais += amostra * amostra;
+                somaQuadradosQuadroAtual += amostra * amostra;
                 amostrasQuadroAtual++;
 
                 if (amostrasQuadroAtual >= amostrasPorQuadro)
                 {
-                    RegistrarQuadro(somaQuadrosAtuais, amostrasQuadroAtual, ref totalQuadros, ref quadrosAtivos);
-                    somaQuadrosAtuais = 0;
+                    RegistrarQuadro(somaQuadradosQuadroAtual, amostrasQuadroAtual, ref totalQuadros, ref quadrosAtivos);
+                    somaQuadradosQuadroAtual = 0;
                     amostrasQuadroAtual = 0;
                 }
             }
@@ -161,14 +161,14 @@ namespace RalveLix
             // frame.
             if (amostrasQuadroAtual > 0)
             {
-                RegistrarQuadro(somaQuadrosAtuais, amostrasQuadroAtual, ref totalQuadros, ref quadrosAtivos);
+                RegistrarQuadro(somaQuadradosQuadroAtual, amostrasQuadroAtual, ref totalQuadros, ref quadrosAtivos);
             }
 
             double rms = Math.Sqrt(somaQuadrados / amostrasObservadas);
             double? rmsDb = ParaDbFs(rms);
             double? picoDb = ParaDbFs(picoAmostrado);
             // A null level (digital silence or non-finite) counts as below the threshold.
-            bool classificacaoAtual = rmsDb is null or <= LimiarRmsDbFs
+            bool quaseSilencio = rmsDb is null or <= LimiarRmsDbFs
                 && picoDb is null or <= LimiarPicoDbFs;
             // Crest factor in dB is peak over RMS; a peak of 0.5 with RMS 0.01 gives about 34 dB.
             double? fatorCristaDb = rms > 0 && picoAmostrado > 0
@@ -182,7 +182,7 @@ namespace RalveLix
                 && proporcaoQuadrosAtivos < ProporcaoMinimaQuadrosAtivos;
 
             return new ResultadoQuaseSilencioQwenMusica(
-                classificacaoAtual || picoIsolado,
+                quaseSilencio || picoIsolado,
                 rmsDb,
                 picoDb,
                 fatorCristaDb,

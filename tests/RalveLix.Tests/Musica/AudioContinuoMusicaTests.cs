@@ -97,12 +97,12 @@ public class AudioContinuoMusicaTests
         Assert.Equal(23.0, baixo.GanhoAlvoDb, 0.1);
         Assert.Equal(12.0, baixo.GanhoInicialDb, 6);
         Assert.Equal(18.0, baixo.GanhoFinalDb, 3);
-        Assert.Equal(0, baixo.AmostrasLimitadas);
+        Assert.Equal(0, baixo.FramesLimitados);
 
         // A loud block at +18 dB of gain: the limiter holds the peak at the ceiling while the gain falls at 24 dB/s.
         var alto = condicionador.Processar(Tom(QuadrosPorBloco, QuadrosPorBloco, 0.9)).Metricas;
         Assert.InRange(alto.PicoSaidaDbFs!.Value, -1.5, -1.0 + 1e-9);
-        Assert.True(alto.AmostrasLimitadas > 0);
+        Assert.True(alto.FramesLimitados > 0);
         Assert.True(alto.ReducaoMaximaLimitadorDb < -15);
         Assert.Equal(6.0, alto.GanhoFinalDb, 3);
 

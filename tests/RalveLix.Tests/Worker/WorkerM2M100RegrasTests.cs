@@ -81,7 +81,7 @@ public sealed class WorkerM2M100RegrasTests
     [Fact]
     public void ValidarListaTodosOsArquivosAusentes()
     {
-        var pasta = Directory.CreateTempSubdirectory("ralvelix-w2-");
+        var pasta = Directory.CreateTempSubdirectory("ralvelix-worker-");
         try
         {
             var erro = Assert.Throws<FileNotFoundException>(() => ArquivosModeloM2M100.Validar(pasta.FullName));
@@ -105,7 +105,7 @@ public sealed class WorkerM2M100RegrasTests
     [InlineData(false, "tokenizer.json")]
     public void ValidarPrefereAddedTokensAoTokenizerJson(bool comAddedTokens, string esperado)
     {
-        var pasta = Directory.CreateTempSubdirectory("ralvelix-w2-");
+        var pasta = Directory.CreateTempSubdirectory("ralvelix-worker-");
         try
         {
             var nomes = new List<string>
