@@ -26,7 +26,7 @@ internal sealed class TradutorM2M100Onnx : ITradutorM2M100, IDisposable
         ArgumentNullException.ThrowIfNull(opcoesSessao);
 
         // Values outside 1 to 512 are rejected before any model file is opened.
-        if (maximoTokensSaida is < 1 or > 512)
+        if (maximoTokensSaida is < 1 or > OpcoesWorkerM2M100.LimiteMaximoTokens)
         {
             throw new ArgumentOutOfRangeException(nameof(maximoTokensSaida));
         }

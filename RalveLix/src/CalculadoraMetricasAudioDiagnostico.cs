@@ -90,7 +90,7 @@ internal static class CalculadoraMetricasAudioDiagnostico
         }
 
         // Windows advance 1024 frames, so each overlaps the previous one by half.
-        var passo = Math.Max(1, 1024);
+        const int passo = tamanhoFft / 2;
         var energiaBanda = 0d;
         var energiaTotal = 0d;
         var janelas = 0;
@@ -116,8 +116,8 @@ internal static class CalculadoraMetricasAudioDiagnostico
 
             // Order 11 means 2^11 = 2048 points, so it must stay in step with TamanhoFftMusica.
             NAudio.Dsp.FastFourierTransform.FFT(true, 11, complexos);
-            // Bin width is rate/2048, e.g. about 23.4 Hz at 48 kHz.
-            var resolucaoHz = formato.TaxaAmostragem / 2048d;
+            // Bin width is rate/TamanhoFftMusica, e.g. about 23.4 Hz at 48 kHz.
+            var resolucaoHz = formato.TaxaAmostragem / (double)tamanhoFft;
             // The upper edge is 8 kHz or Nyquist, whichever is lower, so 16 kHz audio stops at 8
             // kHz.
             var frequenciaMaxima = Math.Min(8000d, formato.TaxaAmostragem / 2d);

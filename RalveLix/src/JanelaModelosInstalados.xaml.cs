@@ -136,7 +136,7 @@ public partial class JanelaModelosInstalados : Window
 
         // This reserved Id marks the combined entry for temporary leftovers. It only changes the
         // wording here, because the same RemoverAsync call handles it.
-        bool limpezaTemporaria = recursoId == "__temporarios__";
+        bool limpezaTemporaria = recursoId == GerenciadorArmazenamentoModelos.IdTemporarios;
         string mensagem = limpezaTemporaria
             ? $"Limpar {item.TamanhoNoDisco} de downloads incompletos e arquivos temporários conhecidos?"
             : $"Remover {item.Nome} ({item.TamanhoNoDisco}) do disco?\n\n" +

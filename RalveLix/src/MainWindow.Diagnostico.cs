@@ -637,7 +637,7 @@ public partial class MainWindow
             cancelamentoFilaFrasesMusica?.Dispose();
             // The capacity is 3 with Wait mode, so writers wait when three phrases are pending
             // instead of dropping them. Multiple readers and writers are allowed.
-            var opcoes = new BoundedChannelOptions(3)
+            var opcoes = new BoundedChannelOptions(CapacidadeFilaFrasesMusica)
             {
                 SingleReader = false,
                 SingleWriter = false,

@@ -535,7 +535,7 @@ public partial class MainWindow
             return;
 
         double maximoSegundos = modoMusicaAtivo && UsarModoPausasMusica
-            ? 2.0
+            ? MaximoSegundosBufferPausas
             : MaximoSegundosBufferAoVivo;
 
         long maximoBytes = (long)Math.Ceiling(formato.AverageBytesPerSecond * maximoSegundos);
@@ -548,7 +548,7 @@ public partial class MainWindow
 
         byte[] conteudoAtual = bufferAudioAoVivo.ToArray();
         double manterSegundos = modoMusicaAtivo && UsarModoPausasMusica
-            ? 0.5
+            ? SegundosManterAoLimitarBufferPausas
             : SegundosManterAoLimitarBuffer;
 
         int bytesParaManter = (int)Math.Min(
@@ -611,8 +611,8 @@ public partial class MainWindow
             double minimo = modoMusicaAtivo
                 ? (UsarModoPausasMusica
                     ? SegundosPorBlocoPausas
-                    : 0.5)
-                : 3.0;
+                    : SegundosPorBlocoMusica)
+                : SegundosPorBlocoFala;
 
             return segundos >= minimo;
         }

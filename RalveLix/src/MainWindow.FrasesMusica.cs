@@ -48,13 +48,13 @@ public partial class MainWindow : Window
                 // Frase so comeca quando ha evidencia suficiente de voz:
                 // UM bloco forte ou dois blocos vocais consecutivos.
                 if (evidenciaVocalForte && !ultimoBlocoVocalForteMusica)
-                    blocosComVocalMusica = Math.Max(blocosComVocalMusica, 2);
+                    blocosComVocalMusica = Math.Max(blocosComVocalMusica, BlocosComVocalParaAbrirFrase);
 
                 ultimoBlocoVocalForteMusica = evidenciaVocalForte;
 
                 // With fewer than two vocal blocks the audio is kept in the pre-roll rather than
                 // dropped, so a phrase that starts later still holds its first syllable.
-                if (blocosComVocalMusica < 2)
+                if (blocosComVocalMusica < BlocosComVocalParaAbrirFrase)
                 {
                     preRollMusica = ConcatenarAudioMusica(preRollMusica, audioBruto);
                     return;
@@ -88,12 +88,12 @@ public partial class MainWindow : Window
                 // bytes at 88200 B/s is 5.0 s.
                 double duracaoAtual = (double)bufferFraseMusica.Length / formato.AverageBytesPerSecond;
 
-                bool encerrarPorSilencio = blocosSemVocalMusica >= 3;
+                bool encerrarPorSilencio = blocosSemVocalMusica >= BlocosSemVocalParaFecharFrase;
 
                 // In continuous mode a phrase is cut at 7 seconds no matter what the setting says.
                 // Otherwise DuracaoMaximaFraseMusicaSegundos applies. The duration includes the
                 // pre-roll, because the buffer holds it.
-                bool encerrarPorDuracao = duracaoAtual >= (UsarPipelineContinuoMusica ? 7.0 : DuracaoMaximaFraseMusicaSegundos);
+                bool encerrarPorDuracao = duracaoAtual >= (UsarPipelineContinuoMusica ? DuracaoMaximaIntervaloQwenSegundos : DuracaoMaximaFraseMusicaSegundos);
 
                 if (encerrarPorSilencio || encerrarPorDuracao)
                 {

@@ -56,21 +56,21 @@ public partial class MainWindow : Window
         imgLogoCabecalho.Height = compacto ? 36 : 46;
         imgLogoCabecalho.Margin = compacto
             ? new Thickness(0, 0, 9, 0)
-            : new Thickness(0, 0, DuracaoMaximaFraseMusicaSegundos, 0);
+            : new Thickness(0, 0, 12, 0);
         txtTituloCabecalho.FontSize = compacto ? 22 : 28;
 
         grdJanelaPrincipal.Margin = compacto
-            ? new Thickness(SegundosManterAoLimitarBuffer, 8, SegundosManterAoLimitarBuffer, 8)
+            ? new Thickness(10, 8, 10, 8)
             : new Thickness(20, 16, 20, 14);
         grdCabecalho.Margin = compacto
             ? new Thickness(0, 0, 0, 6)
             : new Thickness(0, 0, 0, 14);
         brdStatusGlobal.Margin = compacto
             ? new Thickness(0, 6, 0, 0)
-            : new Thickness(0, DuracaoMaximaFraseMusicaSegundos, 0, 0);
+            : new Thickness(0, 12, 0, 0);
         brdStatusGlobal.Padding = compacto
             ? new Thickness(8, 5, 8, 5)
-            : new Thickness(DuracaoMaximaFraseMusicaSegundos, 9, DuracaoMaximaFraseMusicaSegundos, 9);
+            : new Thickness(12, 9, 12, 9);
 
         var margemCompacta = new Thickness(8);
         grdConteudoAoVivo.Margin = compacto ? margemCompacta : new Thickness(14);
@@ -79,10 +79,10 @@ public partial class MainWindow : Window
         brdProntidaoAoVivo.Visibility = compacto ? Visibility.Collapsed : Visibility.Visible;
         grpTranscricaoAoVivo.Padding = compacto
             ? new Thickness(8)
-            : new Thickness(MaximoSegundosBufferAoVivo);
+            : new Thickness(15);
         grpTranscricaoAoVivo.Margin = compacto
             ? new Thickness(0, 0, 0, 6)
-            : new Thickness(0, 0, 0, SegundosManterAoLimitarBuffer);
+            : new Thickness(0, 0, 0, 10);
         pnlAcoesAoVivo.Margin = compacto
             ? new Thickness(0, 0, 0, 6)
             : new Thickness(130, 0, 0, 8);
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         btnPararCaptura.MinHeight = compacto ? 36 : 40;
 
         var paddingAcao = compacto
-            ? new Thickness(DuracaoMaximaFraseMusicaSegundos, 5, DuracaoMaximaFraseMusicaSegundos, 5)
+            ? new Thickness(12, 5, 12, 5)
             : new Thickness(16, 8, 16, 8);
         btnIniciarCaptura.Padding = paddingAcao;
         btnPararCaptura.Padding = paddingAcao;
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
             : new Thickness(0, 0, 0, 8);
         txtTranscricao.Padding = compacto
             ? new Thickness(8)
-            : new Thickness(MaximoSegundosBufferAoVivo);
+            : new Thickness(15);
 
         brdIntroducaoMusica.Visibility = compacto ? Visibility.Collapsed : Visibility.Visible;
         brdProntidaoMusica.Visibility = compacto ? Visibility.Collapsed : Visibility.Visible;
@@ -112,13 +112,13 @@ public partial class MainWindow : Window
         pnlTextoStatusHolyricsMusica.Visibility = compacto ? Visibility.Collapsed : Visibility.Visible;
         brdStatusHolyricsMusica.Padding = compacto
             ? new Thickness(6, 4, 6, 4)
-            : new Thickness(SegundosManterAoLimitarBuffer, 7, SegundosManterAoLimitarBuffer, 7);
+            : new Thickness(10, 7, 10, 7);
         grpOrdemMusicas.Padding = compacto
             ? new Thickness(6)
-            : new Thickness(SegundosManterAoLimitarBuffer);
+            : new Thickness(10);
         grpOperacaoMusica.Padding = compacto
             ? new Thickness(8)
-            : new Thickness(MaximoSegundosBufferAoVivo);
+            : new Thickness(15);
         var alturaBotaoRepertorio = compacto ? 28.0 : 34.0;
         btnAdicionarMufl.Height = alturaBotaoRepertorio;
         btnRemoverMusica.Height = alturaBotaoRepertorio;
@@ -161,14 +161,14 @@ public partial class MainWindow : Window
         txtDetalhesArquivo.Visibility = compacto ? Visibility.Collapsed : Visibility.Visible;
         grdDropArquivo.MinHeight = alturaMuitoReduzida ? 36 : compacto ? 48 : 82;
         brdSelecaoArquivo.Padding = compacto
-            ? new Thickness(SegundosManterAoLimitarBuffer, 6, SegundosManterAoLimitarBuffer, 6)
-            : new Thickness(14, SegundosManterAoLimitarBuffer, 14, SegundosManterAoLimitarBuffer);
+            ? new Thickness(10, 6, 10, 6)
+            : new Thickness(14, 10, 14, 10);
         brdSelecaoArquivo.Margin = compacto
             ? new Thickness(0, 0, 0, 4)
             : new Thickness(0, 0, 0, 8);
         brdEstadoArquivo.Padding = compacto
-            ? new Thickness(SegundosManterAoLimitarBuffer, 5, SegundosManterAoLimitarBuffer, 5)
-            : new Thickness(14, SegundosManterAoLimitarBuffer, 14, SegundosManterAoLimitarBuffer);
+            ? new Thickness(10, 5, 10, 5)
+            : new Thickness(14, 10, 14, 10);
         brdEstadoArquivo.Margin = compacto
             ? new Thickness(0, 0, 0, 4)
             : new Thickness(0, 0, 0, 8);
@@ -195,7 +195,7 @@ public partial class MainWindow : Window
         btnCopiarTranscricaoArquivo.MinHeight = alturaMinimaBotaoArquivo;
         btnSalvarTranscricaoArquivo.MinHeight = alturaMinimaBotaoArquivo;
         var paddingBotaoArquivo = compacto
-            ? new Thickness(SegundosManterAoLimitarBuffer, 4, SegundosManterAoLimitarBuffer, 4)
+            ? new Thickness(10, 4, 10, 4)
             : new Thickness(16, 8, 16, 8);
         btnSelecionar.Padding = paddingBotaoArquivo;
         btnCancelarTranscricaoArquivo.Padding = paddingBotaoArquivo;
@@ -204,7 +204,7 @@ public partial class MainWindow : Window
         btnSalvarTranscricaoArquivo.Padding = paddingBotaoArquivo;
         txtTranscricaoArquivo.Padding = compacto
             ? new Thickness(8)
-            : new Thickness(MaximoSegundosBufferAoVivo);
+            : new Thickness(15);
 
         // The full lyrics column needs at least 1120 px of width and a non-compact window;
         // otherwise it is forced closed even if the user chose to show it, and the toggle is
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             ? new GridLength(36, GridUnitType.Star)
             : new GridLength(0);
         colEspacadorLetraCompletaMusica.Width = exibirLetraCompleta
-            ? new GridLength(DuracaoMaximaFraseMusicaSegundos)
+            ? new GridLength(12)
             : new GridLength(0);
         colLetraCompletaMusica.MinWidth = exibirLetraCompleta ? 280 : 0;
         btnAlternarLetraCompletaMusica.Content = exibirLetraCompleta

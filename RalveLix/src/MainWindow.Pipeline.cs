@@ -62,10 +62,9 @@ namespace RalveLix
                 sequenciaDiagnostico = ++sequenciaDiagnosticoMusica;
             }
 
-            // Thresholds and the token limit are written as literals so each snapshot carries the
-            // values it was judged against; they must be kept in step with the near-silence and
-            // decoding code if those change. Numbers use invariant culture so logs parse the same
-            // under any system locale.
+            // Thresholds and the token limit are read from the near-silence and decoding constants,
+            // so each snapshot carries the values it was judged against. Numbers use invariant
+            // culture so logs parse the same under any system locale.
             Dictionary<string, string?> detalhes = new Dictionary<string, string?>
             {
                 ["fluxo"] = "qwen-continuo-rolling",
@@ -87,11 +86,11 @@ namespace RalveLix
                     "0.000",
                     CultureInfo.InvariantCulture),
                 ["picoIsolado"] = quaseSilencio.PicoIsolado.ToString(),
-                ["limiarQuaseSilencioRmsDbfs"] = (-70d).ToString("0.###", CultureInfo.InvariantCulture),
-                ["limiarQuaseSilencioPicoDbfs"] = (-50d).ToString("0.###", CultureInfo.InvariantCulture),
-                ["limiarFatorCristaPicoIsoladoDb"] = 25d.ToString("0.###", CultureInfo.InvariantCulture),
-                ["proporcaoMinimaQuadrosAtivos"] = 0.08.ToString("0.000", CultureInfo.InvariantCulture),
-                ["maximoNovosTokensQwen"] = 32.ToString(CultureInfo.InvariantCulture),
+                ["limiarQuaseSilencioRmsDbfs"] = PoliticaQuaseSilencioQwenMusica.LimiarRmsDbFs.ToString("0.###", CultureInfo.InvariantCulture),
+                ["limiarQuaseSilencioPicoDbfs"] = PoliticaQuaseSilencioQwenMusica.LimiarPicoDbFs.ToString("0.###", CultureInfo.InvariantCulture),
+                ["limiarFatorCristaPicoIsoladoDb"] = PoliticaQuaseSilencioQwenMusica.LimiarFatorCristaPicoIsoladoDb.ToString("0.###", CultureInfo.InvariantCulture),
+                ["proporcaoMinimaQuadrosAtivos"] = PoliticaQuaseSilencioQwenMusica.ProporcaoMinimaQuadrosAtivos.ToString("0.000", CultureInfo.InvariantCulture),
+                ["maximoNovosTokensQwen"] = OpcoesMotorQwen3Asr.MaximoNovosTokensPadrao.ToString(CultureInfo.InvariantCulture),
                 ["rmsEntradaDbfs"] = janela.Metricas.RmsEntradaDbFs?.ToString("0.###", CultureInfo.InvariantCulture),
                 ["rmsSaidaDbfs"] = janela.Metricas.RmsSaidaDbFs?.ToString("0.###", CultureInfo.InvariantCulture),
                 ["ganhoFinalDb"] = janela.Metricas.GanhoFinalDb.ToString("0.###", CultureInfo.InvariantCulture),

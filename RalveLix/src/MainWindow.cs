@@ -427,7 +427,7 @@ public partial class MainWindow : Window
 
             // The queue holds at most 4 blocks. When it is full the oldest block is dropped, so
             // the comparison lags at most about 2 s of 0.5 s parts behind live audio.
-            fila = new FilaMaisRecenteNemotronShadow<BlocoNemotronShadowMusica>(4);
+            fila = new FilaMaisRecenteNemotronShadow<BlocoNemotronShadowMusica>(CapacidadeFilaNemotronShadowMusica);
             cancelamento = new CancellationTokenSource();
             var motorWorker = motor;
             var filaWorker = fila;

@@ -16,9 +16,7 @@ internal sealed class OpcoesMotorQwen3Asr
                 "O idioma do Qwen deve ser Portuguese ou English.");
         }
 
-        // The upper bound is MaximoNovosTokensPadrao (32), so the thread limit moves whenever that
-        // constant changes.
-        if (NumeroThreads is < 1 or > MaximoNovosTokensPadrao)
+        if (NumeroThreads is < 1 or > 32)
         {
             throw new ArgumentOutOfRangeException(
                 nameof(NumeroThreads),

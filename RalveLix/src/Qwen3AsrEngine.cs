@@ -28,6 +28,7 @@ internal sealed class MotorQwen3Asr : IDisposable
 {
     private const int TaxaAmostragemModelo = 16_000;
     private const int DuracaoMaximaEntradaSegundos = 120;
+    private const int MaximoCaracteresPorTermo = 120;
 
     private readonly OfflineRecognizer reconhecedor;
     private readonly OpcoesMotorQwen3Asr opcoes;
@@ -274,14 +275,13 @@ internal sealed class MotorQwen3Asr : IDisposable
         if (string.IsNullOrWhiteSpace(termo))
             return string.Empty;
 
-        // Each cleaned term keeps at most 120 characters, which is the value of the
-        // DuracaoMaximaEntradaSegundos constant.
-        System.Text.StringBuilder limpo = new(Math.Min(termo.Length, DuracaoMaximaEntradaSegundos));
+        // Each cleaned term keeps at most MaximoCaracteresPorTermo characters.
+        System.Text.StringBuilder limpo = new(Math.Min(termo.Length, MaximoCaracteresPorTermo));
         bool espacoPendente = false;
 
         foreach (char caractere in termo)
         {
-            if (limpo.Length >= DuracaoMaximaEntradaSegundos)
+            if (limpo.Length >= MaximoCaracteresPorTermo)
                 break;
 
             // Termos sao unidos por virgula; controles ou separadores internos

@@ -80,7 +80,7 @@ internal static class SanitizadorSegredosDiagnosticoAoVivo
             // Keeps the scheme separator and '@' and replaces only the user:password part.
             limpo = CredencialEmUrl.Replace(
                 limpo,
-                correspondencia => correspondencia.Groups[1].Value + "[REMOVIDO]@");
+                correspondencia => correspondencia.Groups[1].Value + Removido + "@");
             // Tab, LF and CR are kept; every other control character is dropped.
             limpo = RemoverControles(limpo);
 
