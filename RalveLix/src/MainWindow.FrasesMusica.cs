@@ -364,7 +364,7 @@ public partial class MainWindow : Window
         return indiceLinha >= indiceInicioTelaMusica && indiceLinha <= indiceFim;
     }
 
-    private async void BtnAdicionarMufl_Click(object sender, RoutedEventArgs e)
+    private async void BtnAdicionarTxt_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new OpenFileDialog
         {

@@ -120,18 +120,18 @@ public partial class MainWindow : Window
             ? new Thickness(8)
             : new Thickness(15);
         var alturaBotaoRepertorio = compacto ? 28.0 : 34.0;
-        btnAdicionarMufl.Height = alturaBotaoRepertorio;
+        btnAdicionarTxt.Height = alturaBotaoRepertorio;
         btnRemoverMusica.Height = alturaBotaoRepertorio;
         btnSubirMusica.Height = alturaBotaoRepertorio;
         btnDescerMusica.Height = alturaBotaoRepertorio;
         btnLimparMusicas.Height = alturaBotaoRepertorio;
-        btnAdicionarMufl.MinHeight = alturaBotaoRepertorio;
+        btnAdicionarTxt.MinHeight = alturaBotaoRepertorio;
         btnRemoverMusica.MinHeight = alturaBotaoRepertorio;
         btnSubirMusica.MinHeight = alturaBotaoRepertorio;
         btnDescerMusica.MinHeight = alturaBotaoRepertorio;
         btnLimparMusicas.MinHeight = alturaBotaoRepertorio;
         var paddingBotaoRepertorio = compacto ? new Thickness(8, 3, 8, 3) : new Thickness(16, 8, 16, 8);
-        btnAdicionarMufl.Padding = paddingBotaoRepertorio;
+        btnAdicionarTxt.Padding = paddingBotaoRepertorio;
         btnRemoverMusica.Padding = paddingBotaoRepertorio;
         btnSubirMusica.Padding = paddingBotaoRepertorio;
         btnDescerMusica.Padding = paddingBotaoRepertorio;

@@ -616,7 +616,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void AtualizarDisponibilidadeOrdemMusicas(bool bloquear)
     {
-        foreach (var botao in new[] { btnAdicionarMufl, btnRemoverMusica, btnSubirMusica, btnDescerMusica, btnLimparMusicas })
+        foreach (var botao in new[] { btnAdicionarTxt, btnRemoverMusica, btnSubirMusica, btnDescerMusica, btnLimparMusicas })
             botao.IsEnabled = !bloquear;
     }
 
